@@ -4,14 +4,14 @@ public partial class Arithmetic
 {
 	private Operand BitwiseXor(Operand left, Operand right)
 	{
-		switch (ResolveTypeCode(left, right))
+		switch (GetBinaryResultType(left, right))
 		{
 		case TypeCode.Int32:
-			return new Int32Value(left.ToInt322() ^ right.ToInt322());
+			return new IntValue(left.ToInt322() ^ right.ToInt322());
 		case TypeCode.Int64:
-			return new Int64Value(left.ToInt642() ^ right.ToInt642());
+			return new Int64Value(left.ToInt64() ^ right.ToInt64());
 		case TypeCode.Single:
-			return new SingleValue(IntPtr.Size != 4 ? 0f : float.NaN);
+			return new FloatValue(IntPtr.Size != 4 ? 0f : float.NaN);
 		case TypeCode.Double:
 			return new DoubleValue(IntPtr.Size != 4 ? 0d : double.NaN);
 		default:
@@ -21,14 +21,14 @@ public partial class Arithmetic
 
 	private Operand BitwiseOr(Operand left, Operand right)
 	{
-		switch (ResolveTypeCode(left, right))
+		switch (GetBinaryResultType(left, right))
 		{
 		case TypeCode.Int32:
-			return new Int32Value(left.ToInt322() | right.ToInt322());
+			return new IntValue(left.ToInt322() | right.ToInt322());
 		case TypeCode.Int64:
-			return new Int64Value(left.ToInt642() | right.ToInt642());
+			return new Int64Value(left.ToInt64() | right.ToInt64());
 		case TypeCode.Single:
-			return new SingleValue(IntPtr.Size != 4 ? 0f : float.NaN);
+			return new FloatValue(IntPtr.Size != 4 ? 0f : float.NaN);
 		case TypeCode.Double:
 			return new DoubleValue(IntPtr.Size != 4 ? 0d : double.NaN);
 		default:
@@ -38,14 +38,14 @@ public partial class Arithmetic
 
 	private Operand BitwiseAnd(Operand left, Operand right)
 	{
-		switch (ResolveTypeCode(left, right))
+		switch (GetBinaryResultType(left, right))
 		{
 		case TypeCode.Int32:
-			return new Int32Value(left.ToInt322() & right.ToInt322());
+			return new IntValue(left.ToInt322() & right.ToInt322());
 		case TypeCode.Int64:
-			return new Int64Value(left.ToInt642() & right.ToInt642());
+			return new Int64Value(left.ToInt64() & right.ToInt64());
 		case TypeCode.Single:
-			return new SingleValue(IntPtr.Size != 4 ? 0f : float.NaN);
+			return new FloatValue(IntPtr.Size != 4 ? 0f : float.NaN);
 		case TypeCode.Double:
 			return new DoubleValue(IntPtr.Size != 4 ? 0d : double.NaN);
 		default:
@@ -64,8 +64,8 @@ public partial class Arithmetic
 		TypeCode rightType = right.GetTypeCode();
 		if (leftType == TypeCode.Object || rightType == TypeCode.Object)
 		{
-			object leftValue = left.GetValue();
-			object rightValue = right.GetValue();
+			object leftValue = left.GetObjectValue();
+			object rightValue = right.GetObjectValue();
 			// Object operands compare by reference only. Distinct references give -1 unless the
 			// right one is null, so two different non-null objects always give -1.
 			if (leftValue == rightValue)
@@ -94,7 +94,7 @@ public partial class Arithmetic
 			// above 0.
 			result = isUnsigned
 				? left.ToUInt64().CompareTo(right.ToUInt64())
-				: left.ToInt642().CompareTo(right.ToInt642());
+				: left.ToInt64().CompareTo(right.ToInt64());
 		}
 		else if (leftType == TypeCode.Int32 || rightType == TypeCode.Int32)
 		{
@@ -119,9 +119,9 @@ public partial class Arithmetic
 		switch (operand.GetTypeCode())
 		{
 		case TypeCode.Int32:
-			return new Int32Value(~operand.ToInt322());
+			return new IntValue(~operand.ToInt322());
 		case TypeCode.Int64:
-			return new Int64Value(~operand.ToInt642());
+			return new Int64Value(~operand.ToInt64());
 		default:
 			throw new InvalidOperationException();
 		}
@@ -132,13 +132,13 @@ public partial class Arithmetic
 		switch (operand.GetTypeCode())
 		{
 		case TypeCode.Int32:
-			return new Int32Value(-operand.ToInt322());
+			return new IntValue(-operand.ToInt322());
 		case TypeCode.Int64:
 			// Negating long.MinValue (or int.MinValue above) gives the same value back unless
 			// overflow checking is on.
-			return new Int64Value(-operand.ToInt642());
+			return new Int64Value(-operand.ToInt64());
 		case TypeCode.Single:
-			return new SingleValue(-operand.ToSingle());
+			return new FloatValue(-operand.ToSingle());
 		case TypeCode.Double:
 			return new DoubleValue(-operand.ToDouble());
 		default:
@@ -155,9 +155,9 @@ public partial class Arithmetic
 			{
 				// Logical shift fills with zeros: -8 shifted right by 1 gives 2147483644, while
 				// the signed form below gives -4.
-				return new Int32Value((int)(value.ToUInt32() >> (count.ToInt322() & 31)));
+				return new IntValue((int)(value.ToUInt32() >> (count.ToInt322() & 31)));
 			}
-			return new Int32Value(value.ToInt322() >> (count.ToInt322() & 31));
+			return new IntValue(value.ToInt322() >> (count.ToInt322() & 31));
 		case TypeCode.Int64:
 			if (isUnsigned)
 			{
@@ -165,7 +165,7 @@ public partial class Arithmetic
 			}
 			// The count is masked to 0..63, so shifting by 65 shifts by 1. The Int32 case masks to
 			// 0..31.
-			return new Int64Value(value.ToInt642() >> (count.ToInt322() & 63));
+			return new Int64Value(value.ToInt64() >> (count.ToInt322() & 63));
 		default:
 			throw new InvalidOperationException();
 		}
@@ -176,9 +176,9 @@ public partial class Arithmetic
 		switch (value.GetTypeCode())
 		{
 		case TypeCode.Int32:
-			return new Int32Value(value.ToInt322() << (count.ToInt322() & 31));
+			return new IntValue(value.ToInt322() << (count.ToInt322() & 31));
 		case TypeCode.Int64:
-			return new Int64Value(value.ToInt642() << (count.ToInt322() & 63));
+			return new Int64Value(value.ToInt64() << (count.ToInt322() & 63));
 		default:
 			throw new InvalidOperationException();
 		}

@@ -258,21 +258,26 @@ public partial class Arithmetic
 		return result;
 	}
 
-	private Operand InvokeConstructor(MethodBase constructor)
+	private object[] PopArguments(ParameterInfo[] parameters, Dictionary<int, Operand> byRefArguments)
 	{
-		ParameterInfo[] parameters = constructor.GetParameters();
-		Dictionary<int, Operand> byRefArguments = new Dictionary<int, Operand>();
 		object[] arguments = new object[parameters.Length];
 		// Arguments are popped last-first because the final argument sits on top of the stack.
 		for (int index = parameters.Length - 1; index >= 0; index--)
 		{
 			Operand argument = PopValue();
-			if (argument.IsByRef())
+			if (argument.IsReference())
 			{
 				byRefArguments[index] = argument;
 			}
 			arguments[index] = WrapValue(argument, parameters[index].ParameterType).GetObjectValue();
 		}
+		return arguments;
+	}
+
+	private Operand InvokeConstructor(MethodBase constructor)
+	{
+		Dictionary<int, Operand> byRefArguments = new Dictionary<int, Operand>();
+		object[] arguments = PopArguments(constructor.GetParameters(), byRefArguments);
 
 		// Invoke copies out and ref results back into the arguments array, and the loop below
 		// pushes them into the original operands.

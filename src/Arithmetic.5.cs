@@ -464,9 +464,9 @@ public partial class Arithmetic
 
     private sealed partial class EnumAccessor : ConvertibleValue
     {
-        public override Operand ToNumeric()
+        public override Operand AsNumeric()
         {
-            return inner.ToNumeric();
+            return inner.AsNumeric();
         }
 
         public override Type GetClrType()

@@ -3,6 +3,140 @@ using System.Reflection;
 
 public partial class Arithmetic
 {
+    /// <summary>
+    /// The result type of an IL binary numeric operation: Int32 and Int64 (a native int) give
+    /// Int64, Single and Double give Double, a pointer (UInt32 or UInt64) with an integer gives the
+    /// pointer, and two pointers give the signed integer of their width. Any other pair throws.
+    /// </summary>
+    private static TypeCode GetBinaryResultType(Operand left, Operand right)
+    {
+        TypeCode leftType = left.GetTypeCode();
+        TypeCode rightType = right.GetTypeCode();
+        bool leftInteger = leftType == TypeCode.Int32 || leftType == TypeCode.Int64;
+        bool rightInteger = rightType == TypeCode.Int32 || rightType == TypeCode.Int64;
+        bool leftPointer = leftType == TypeCode.UInt32 || leftType == TypeCode.UInt64;
+        bool rightPointer = rightType == TypeCode.UInt32 || rightType == TypeCode.UInt64;
+        if (leftInteger && rightInteger)
+        {
+            return leftType == rightType ? leftType : TypeCode.Int64;
+        }
+        if ((leftType == TypeCode.Single || leftType == TypeCode.Double) && (rightType == TypeCode.Single || rightType == TypeCode.Double))
+        {
+            return leftType == rightType ? leftType : TypeCode.Double;
+        }
+        if (leftPointer && rightPointer)
+        {
+            return leftType == TypeCode.UInt32 ? TypeCode.Int32 : TypeCode.Int64;
+        }
+        if (leftPointer && rightInteger)
+        {
+            return leftType;
+        }
+        if (leftInteger && rightPointer)
+        {
+            return rightType;
+        }
+        throw new InvalidOperationException();
+    }
+
+    private unsafe Operand Add(Operand left, Operand right, bool checkOverflow, bool unsigned)
+    {
+        TypeCode resultType = GetBinaryResultType(left, right);
+        switch (resultType)
+        {
+            case TypeCode.Int32:
+            {
+                int result;
+                if (unsigned)
+                {
+                    uint a = left.ToUInt32();
+                    uint b = right.ToUInt32();
+                    // In the checked form, an unsigned carry such as 4294967295 + 1 throws
+                    // OverflowException.
+                    result = (int)(checkOverflow ? checked(a + b) : unchecked(a + b));
+                }
+                else
+                {
+                    int a = left.ToInt322();
+                    int b = right.ToInt322();
+                    result = checkOverflow ? checked(a + b) : unchecked(a + b);
+                }
+                return new IntValue(result);
+            }
+            case TypeCode.UInt32:
+            {
+                int offset;
+                if (unsigned)
+                {
+                    uint a = left.ToUInt32();
+                    uint b = right.ToUInt32();
+                    offset = (int)(checkOverflow ? checked(a + b) : unchecked(a + b));
+                }
+                else
+                {
+                    int a = left.ToInt322();
+                    int b = right.ToInt322();
+                    offset = checkOverflow ? checked(a + b) : unchecked(a + b);
+                }
+                PointerValue pointer = left.GetTypeCode() != resultType ? (PointerValue)right : (PointerValue)left;
+                IntPtr address = new IntPtr(offset);
+                object boxed = Pointer.Box(address.ToPointer(), pointer.GetClrType());
+                return new PointerValue(boxed, pointer.GetClrType());
+            }
+            case TypeCode.Int64:
+            {
+                long result;
+                if (unsigned)
+                {
+                    ulong a = left.ToUInt64();
+                    ulong b = right.ToUInt64();
+                    result = (long)(checkOverflow ? checked(a + b) : unchecked(a + b));
+                }
+                else
+                {
+                    long a = left.ToInt64();
+                    long b = right.ToInt64();
+                    result = checkOverflow ? checked(a + b) : unchecked(a + b);
+                }
+                return new Int64Value(result);
+            }
+            case TypeCode.UInt64:
+            {
+                long offset;
+                if (unsigned)
+                {
+                    ulong a = left.ToUInt64();
+                    ulong b = right.ToUInt64();
+                    offset = (long)(checkOverflow ? checked(a + b) : unchecked(a + b));
+                }
+                else
+                {
+                    long a = left.ToInt64();
+                    long b = right.ToInt64();
+                    offset = checkOverflow ? checked(a + b) : unchecked(a + b);
+                }
+                PointerValue pointer = left.GetTypeCode() != resultType ? (PointerValue)right : (PointerValue)left;
+                IntPtr address = new IntPtr(offset);
+                object boxed = Pointer.Box(address.ToPointer(), pointer.GetClrType());
+                return new PointerValue(boxed, pointer.GetClrType());
+            }
+            case TypeCode.Single:
+            {
+                float a = (unsigned ? left.ToUnsigned() : left).ToSingle();
+                float b = (unsigned ? right.ToUnsigned() : right).ToSingle();
+                return new FloatValue(a + b);
+            }
+            case TypeCode.Double:
+            {
+                double a = (unsigned ? left.ToUnsigned() : left).ToDouble();
+                double b = (unsigned ? right.ToUnsigned() : right).ToDouble();
+                return new DoubleValue(a + b);
+            }
+            default:
+                throw new InvalidOperationException();
+        }
+    }
+
     private unsafe Operand Subtract(Operand left, Operand right, bool checkOverflow, bool unsigned)
     {
         // The combined type of both operands picks the branch. Any combination without a case here
