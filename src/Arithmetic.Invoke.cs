@@ -230,9 +230,180 @@ public partial class Arithmetic
                     }
                     break;
                 }
+                case "beq":
+                case "bne.un":
+                case "bge":
+                case "bge.un":
+                case "bgt":
+                case "bgt.un":
+                case "ble":
+                case "ble.un":
+                case "blt":
+                case "blt.un":
+                {
+                    Operand right = PopValue();
+                    if (Holds(name, PopValue(), right))
+                    {
+                        position = (int)operand;
+                    }
+                    break;
+                }
+                case "ceq":
+                case "cgt":
+                case "cgt.un":
+                case "clt":
+                case "clt.un":
+                {
+                    Operand right = PopValue();
+                    stack.Push(new IntValue(Holds(name, PopValue(), right) ? 1 : 0));
+                    break;
+                }
+                case "add":
+                case "add.ovf":
+                case "add.ovf.un":
+                case "sub":
+                case "sub.ovf":
+                case "sub.ovf.un":
+                case "mul":
+                case "mul.ovf":
+                case "mul.ovf.un":
+                case "div":
+                case "div.un":
+                case "rem":
+                case "rem.un":
+                case "and":
+                case "or":
+                case "xor":
+                case "shl":
+                case "shr":
+                case "shr.un":
+                {
+                    Operand right = PopValue();
+                    stack.Push(Binary(name, PopValue(), right));
+                    break;
+                }
+                case "not":
+                    stack.Push(BitwiseNot(PopValue()));
+                    break;
+                case "neg":
+                    stack.Push(Negate(PopValue()));
+                    break;
+                case "conv.r.un":
+                    stack.Push(WrapValue(PopValue().ToUnsigned(), typeof(double)).AsNumeric());
+                    break;
                 default:
-                    throw new NotSupportedException(opCode.Name);
+                    if (name.StartsWith("conv.ovf.", StringComparison.Ordinal))
+                    {
+                        // The checked conversions throw OverflowException; .un reads the value as
+                        // unsigned.
+                        bool unsigned = name.EndsWith(".un", StringComparison.Ordinal);
+                        Type type = TypeOf(name.Substring(9, name.Length - 9 - (unsigned ? 3 : 0)));
+                        stack.Push(WrapValue(PopValue().ConvertTo(type, unsigned), type).AsNumeric());
+                    }
+                    else if (name.StartsWith("conv.", StringComparison.Ordinal))
+                    {
+                        // The unchecked conversions truncate through the To* members.
+                        stack.Push(WrapValue(PopValue(), TypeOf(name.Substring(5))).AsNumeric());
+                    }
+                    else
+                    {
+                        throw new NotSupportedException(opCode.Name);
+                    }
+                    break;
             }
+        }
+    }
+
+    private Operand Binary(string name, Operand left, Operand right)
+    {
+        bool checkOverflow = name.Contains(".ovf");
+        bool unsigned = name.EndsWith(".un", StringComparison.Ordinal);
+        switch (name.Split('.')[0])
+        {
+            case "add":
+                return Add(left, right, checkOverflow, unsigned);
+            case "sub":
+                return Subtract(left, right, checkOverflow, unsigned);
+            case "mul":
+                return Multiply(left, right, checkOverflow, unsigned);
+            case "div":
+                return Divide(left, right, unsigned);
+            case "rem":
+                return Remainder(left, right, unsigned);
+            case "and":
+                return BitwiseAnd(left, right);
+            case "xor":
+                return BitwiseXor(left, right);
+            case "shl":
+                return ShiftLeft(left, right);
+            case "shr":
+                return ShiftRight(left, right, unsigned);
+            case "or":
+                return BitwiseOr(left, right);
+            default:
+                throw new NotSupportedException(name);
+        }
+    }
+
+    /// <summary>
+    /// Whether the relation that a compare or compare-and-branch opcode names (beq, cgt.un, ...)
+    /// holds between left and right.
+    /// </summary>
+    private bool Holds(string name, Operand left, Operand right)
+    {
+        int order = Compare(left, right, name.EndsWith(".un", StringComparison.Ordinal), 0);
+        switch (name.Substring(1, 2))
+        {
+            case "eq":
+                return order == 0;
+            case "ne":
+                return order != 0;
+            case "ge":
+                return order >= 0;
+            case "gt":
+                return order > 0;
+            case "le":
+                return order <= 0;
+            default:
+                return order < 0;
+        }
+    }
+
+    /// <summary>
+    /// The type that an opcode's suffix names: i1, u1, ..., r8, i (IntPtr), u (UIntPtr), ref.
+    /// </summary>
+    private static Type TypeOf(string suffix)
+    {
+        switch (suffix)
+        {
+            case "i1":
+                return typeof(sbyte);
+            case "u1":
+                return typeof(byte);
+            case "i2":
+                return typeof(short);
+            case "u2":
+                return typeof(ushort);
+            case "i4":
+                return typeof(int);
+            case "u4":
+                return typeof(uint);
+            case "i8":
+                return typeof(long);
+            case "u8":
+                return typeof(ulong);
+            case "r4":
+                return typeof(float);
+            case "r8":
+                return typeof(double);
+            case "i":
+                return typeof(IntPtr);
+            case "u":
+                return typeof(UIntPtr);
+            case "ref":
+                return typeof(object);
+            default:
+                throw new NotSupportedException(suffix);
         }
     }
 

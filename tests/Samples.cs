@@ -26,4 +26,86 @@ public static class Samples
             default: return -1;
         }
     }
+
+    public static int IntMath(int a, int b)
+    {
+        return (a + b) * (a - b) / b + a % b;
+    }
+
+    public static long LongMath(long a, long b)
+    {
+        return (a + b) * (a - b) / b + a % b;
+    }
+
+    public static double DoubleMath(double a, double b)
+    {
+        return (a + b) * (a - b) / b;
+    }
+
+    public static uint UnsignedMath(uint a, uint b)
+    {
+        return checked(a * b - b + 1u) + a / b + a % b;
+    }
+
+    public static int CheckedMath(int a, int b)
+    {
+        return checked(a + b - a * b);
+    }
+
+    public static double Remainder(double a, double b)
+    {
+        return a % b;
+    }
+
+    public static int IntBits(int a, int b)
+    {
+        return ((a & b) | (a ^ b)) + (~a << 3) + (a >> 1) + (int)((uint)a >> 28) - -b;
+    }
+
+    public static long LongBits(long a, long b)
+    {
+        return ((a & b) | (a ^ b)) + (~a << 33) + (a >> 1) + (long)((ulong)a >> 60) - -b;
+    }
+
+    public static double Negative(double a)
+    {
+        return -a;
+    }
+
+    public static int Relations(long a, long b)
+    {
+        int result = 0;
+        if (a < b) result |= 1;
+        if (a > b) result |= 2;
+        if (a <= b) result |= 4;
+        if (a >= b) result |= 8;
+        if (a == b) result |= 16;
+        if (a != b) result |= 32;
+        if ((ulong)a < (ulong)b) result |= 64;
+        if ((ulong)a >= (ulong)b) result |= 128;
+        return result;
+    }
+
+    public static int Flags(int a, int b, double c, double d)
+    {
+        bool less = a < b;
+        bool greater = a > b;
+        bool same = a == b;
+        bool unsignedGreater = (uint)a > (uint)b;
+        bool unsignedLess = (uint)a < (uint)b;
+        bool doubleLess = c < d;
+        return (less ? 1 : 0) + (greater ? 2 : 0) + (same ? 4 : 0) + (unsignedGreater ? 8 : 0)
+            + (unsignedLess ? 16 : 0) + (doubleLess ? 32 : 0);
+    }
+
+    public static double Conversions(int a, long b, double c)
+    {
+        return (sbyte)a + (byte)a + (short)b + (ushort)b + (int)c + (uint)a + (long)c + (double)(ulong)b
+            + (float)c + (double)(uint)a + (nint)a + (double)(nuint)b;
+    }
+
+    public static long CheckedConversions(int a, long b, double c, uint d)
+    {
+        return checked((byte)a + (sbyte)b + (int)c + (long)d + (int)d + (ushort)(uint)a + (nint)c);
+    }
 }
