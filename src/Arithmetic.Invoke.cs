@@ -179,8 +179,14 @@ public partial class Arithmetic
                 case "ldarg":
                     stack.Push(arguments[operand].Clone().AsNumeric());
                     break;
+                case "ldarga":
+                    stack.Push(new HandleRef(arguments[operand]));
+                    break;
                 case "starg":
                     Store(arguments, argumentTypes, (int)operand, PopValue());
+                    break;
+                case "ldloca":
+                    stack.Push(new HandleRef(locals[operand]));
                     break;
                 case "ldloc":
                     stack.Push(locals[operand].Clone().AsNumeric());
@@ -288,6 +294,52 @@ public partial class Arithmetic
                 case "neg":
                     stack.Push(Negate(PopValue()));
                     break;
+                case "ldstr":
+                    stack.Push(new StringValue(GetCachedString((int)operand)));
+                    break;
+                case "ldtoken":
+                    stack.Push(new StructValue(ResolveHandle((int)operand)));
+                    break;
+                case "constrained.":
+                    // The instance below the arguments is a reference, which Call reads through.
+                    break;
+                case "call":
+                case "callvirt":
+                    Call(GetCachedMethod((int)operand));
+                    break;
+                case "newobj":
+                    stack.Push(InvokeConstructor(GetCachedMethod((int)operand)).AsNumeric());
+                    break;
+                case "initobj":
+                {
+                    Type type = GetCachedType((int)operand);
+                    PopValue().SetObjectValue(WrapValue(null, type).GetObjectValue());
+                    break;
+                }
+                case "ldfld":
+                case "ldsfld":
+                {
+                    FieldInfo field = GetCachedField((int)operand);
+                    object instance = name == "ldfld" ? PopValue().GetObjectValue() : null;
+                    stack.Push(WrapValue(field.GetValue(instance), field.FieldType).AsNumeric());
+                    break;
+                }
+                case "stfld":
+                case "stsfld":
+                {
+                    FieldInfo field = GetCachedField((int)operand);
+                    Operand fieldValue = PopValue();
+                    object instance = name == "stfld" ? PopValue().GetObjectValue() : null;
+                    field.SetValue(instance, WrapValue(fieldValue, field.FieldType).GetObjectValue());
+                    break;
+                }
+                case "ldflda":
+                case "ldsflda":
+                {
+                    FieldInfo field = GetCachedField((int)operand);
+                    stack.Push(new FieldAccessor(field, name == "ldflda" ? PopValue().GetObjectValue() : null));
+                    break;
+                }
                 case "conv.r.un":
                     stack.Push(WrapValue(PopValue().ToUnsigned(), typeof(double)).AsNumeric());
                     break;
@@ -311,6 +363,58 @@ public partial class Arithmetic
                     }
                     break;
             }
+        }
+    }
+
+    /// <summary>
+    /// call and callvirt: the arguments are popped and shaped as InvokeConstructor does, the method
+    /// runs through reflection (members of Nullable&lt;T&gt; through HandleNullableAccess), and ref
+    /// and out arguments are written back into their operands.
+    /// </summary>
+    private void Call(MethodBase method)
+    {
+        if (method is ConstructorInfo && method.DeclaringType.IsValueType)
+        {
+            // A struct's constructor called on a reference builds the value and stores it there.
+            Operand value = InvokeConstructor(method);
+            PopValue().SetObjectValue(value.GetObjectValue());
+            return;
+        }
+        Dictionary<int, Operand> byRefArguments = new Dictionary<int, Operand>();
+        object[] arguments = PopArguments(method.GetParameters(), byRefArguments);
+        object instance = method.IsStatic ? null : PopValue().GetObjectValue();
+        object result = null;
+        if (!HandleNullableAccess(method, instance, ref result, arguments))
+        {
+            result = method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments, null);
+        }
+        foreach (KeyValuePair<int, Operand> pair in byRefArguments)
+        {
+            pair.Value.SetObjectValue(arguments[pair.Key]);
+        }
+        Type returnType = method is MethodInfo info ? info.ReturnType : typeof(void);
+        if (returnType != typeof(void))
+        {
+            stack.Push(WrapValue(result, returnType).AsNumeric());
+        }
+    }
+
+    /// <summary>
+    /// The runtime handle that ldtoken pushes: the token's table byte tells a field (0x04), a
+    /// method (0x06 MethodDef, 0x0A MemberRef, 0x2B MethodSpec) and a type apart.
+    /// </summary>
+    private object ResolveHandle(int token)
+    {
+        switch ((uint)token >> 24)
+        {
+            case 0x04:
+                return GetCachedField(token).FieldHandle;
+            case 0x06:
+            case 0x0A:
+            case 0x2B:
+                return GetCachedMethod(token).MethodHandle;
+            default:
+                return GetCachedType(token).TypeHandle;
         }
     }
 

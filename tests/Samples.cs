@@ -108,4 +108,75 @@ public static class Samples
     {
         return checked((byte)a + (sbyte)b + (int)c + (long)d + (int)d + (ushort)(uint)a + (nint)c);
     }
+
+    public static string Greet(string name)
+    {
+        return "Hello, " + name;
+    }
+
+    public static Type TypeToken()
+    {
+        return typeof(Counter);
+    }
+
+    public static int ParseTwice(string text)
+    {
+        return int.TryParse(text, out int value) ? value * 2 + text.Length : -1;
+    }
+
+    public static int NullableSum(int? value)
+    {
+        return value.HasValue ? value.GetValueOrDefault() + 1 : value.GetValueOrDefault() - 1;
+    }
+
+    public static int NullableValue(int? value)
+    {
+        return value.Value;
+    }
+
+    public static int Build(int a, int b)
+    {
+        Counter counter = new Counter(a);
+        Point point = new Point(a, b);
+        Point empty = default;
+        return counter.Value * 100 + point.X + point.Y + empty.X + new Point(b, a).X * 1000;
+    }
+
+    public static int Fields(int a)
+    {
+        Counter counter = new Counter(0);
+        counter.Value = a;
+        Counter.Total = a * 2;
+        Increment(ref counter.Value);
+        Increment(ref Counter.Total);
+        return counter.Value * 1000 + Counter.Total;
+    }
+
+    public static void Increment(ref int value)
+    {
+        value++;
+    }
+}
+
+public class Counter
+{
+    public static int Total;
+    public int Value;
+
+    public Counter(int value)
+    {
+        Value = value;
+    }
+}
+
+public struct Point
+{
+    public int X;
+    public int Y;
+
+    public Point(int x, int y)
+    {
+        X = x;
+        Y = y;
+    }
 }
