@@ -313,9 +313,62 @@ public partial class Arithmetic
                 case "initobj":
                 {
                     Type type = GetCachedType((int)operand);
-                    PopValue().SetObjectValue(WrapValue(null, type).GetObjectValue());
+                    Target(PopValue(), type).SetObjectValue(WrapValue(null, type).GetObjectValue());
                     break;
                 }
+                case "ldobj":
+                    stack.Push(Load(PopValue(), GetCachedType((int)operand)));
+                    break;
+                case "stobj":
+                {
+                    Operand stored = PopValue();
+                    StoreAt(PopValue(), GetCachedType((int)operand), stored);
+                    break;
+                }
+                case "newarr":
+                    stack.Push(new ArrayValue(Array.CreateInstance(GetCachedType((int)operand), PopValue().ToInt322())));
+                    break;
+                case "ldlen":
+                    stack.Push(new NativeUIntValue((UIntPtr)((Array)PopValue().GetObjectValue()).Length));
+                    break;
+                case "ldelema":
+                {
+                    int index = PopValue().ToInt322();
+                    stack.Push(new ArrayElement((Array)PopValue().GetObjectValue(), index));
+                    break;
+                }
+                case "box":
+                    stack.Push(new ObjectValue(WrapValue(PopValue(), GetCachedType((int)operand)).GetObjectValue()));
+                    break;
+                case "unbox":
+                    stack.Push(new HandleRef(WrapValue(PopValue().GetObjectValue(), GetCachedType((int)operand))));
+                    break;
+                case "unbox.any":
+                case "castclass":
+                {
+                    Type type = GetCachedType((int)operand);
+                    object instance = PopValue().GetObjectValue();
+                    if (!type.IsValueType && instance != null && !type.IsInstanceOfType(instance))
+                    {
+                        throw new InvalidCastException();
+                    }
+                    stack.Push(WrapValue(instance, type).AsNumeric());
+                    break;
+                }
+                case "isinst":
+                {
+                    Type type = GetCachedType((int)operand);
+                    object instance = PopValue().GetObjectValue();
+                    stack.Push(new ObjectValue(type.IsInstanceOfType(instance) ? instance : null));
+                    break;
+                }
+                case "ldftn":
+                    stack.Push(new MethodBaseAccessor(GetCachedMethod((int)operand)));
+                    break;
+                case "ldvirtftn":
+                    PopValue();
+                    stack.Push(new MethodBaseAccessor(GetCachedMethod((int)operand)));
+                    break;
                 case "ldfld":
                 case "ldsfld":
                 {
@@ -356,6 +409,29 @@ public partial class Arithmetic
                     {
                         // The unchecked conversions truncate through the To* members.
                         stack.Push(WrapValue(PopValue(), TypeOf(name.Substring(5))).AsNumeric());
+                    }
+                    else if (name.StartsWith("ldind.", StringComparison.Ordinal))
+                    {
+                        stack.Push(Load(PopValue(), TypeOf(name.Substring(6))));
+                    }
+                    else if (name.StartsWith("stind.", StringComparison.Ordinal))
+                    {
+                        Operand stored = PopValue();
+                        StoreAt(PopValue(), TypeOf(name.Substring(6)), stored);
+                    }
+                    else if (name.StartsWith("ldelem", StringComparison.Ordinal))
+                    {
+                        // ldelem and ldelem.*: the array's own element type shapes the value.
+                        int index = PopValue().ToInt322();
+                        Array array = (Array)PopValue().GetObjectValue();
+                        stack.Push(WrapValue(array.GetValue(index), array.GetType().GetElementType()).AsNumeric());
+                    }
+                    else if (name.StartsWith("stelem", StringComparison.Ordinal))
+                    {
+                        Operand stored = PopValue();
+                        int index = PopValue().ToInt322();
+                        Array array = (Array)PopValue().GetObjectValue();
+                        array.SetValue(WrapValue(stored, array.GetType().GetElementType()).GetObjectValue(), index);
                     }
                     else
                     {
@@ -450,12 +526,42 @@ public partial class Arithmetic
     }
 
     /// <summary>
+    /// What an address names: a reference (HandleRef, FieldAccessor, ArrayElement) as it is, or the
+    /// memory of type type that a pointer points to.
+    /// </summary>
+    private static unsafe Operand Target(Operand address, Type type)
+    {
+        return address.IsReference() ? address : new PointerAccessor(new IntPtr(address.ToPointer2()), type);
+    }
+
+    /// <summary>
+    /// ldind.* and ldobj: the value of type type at address.
+    /// </summary>
+    private Operand Load(Operand address, Type type)
+    {
+        return WrapValue(Target(address, type).GetObjectValue(), type).AsNumeric();
+    }
+
+    /// <summary>
+    /// stind.* and stobj: a reference takes the value in the type of what it refers to (an enum,
+    /// a bool, ...), a pointer in the opcode's type.
+    /// </summary>
+    private void StoreAt(Operand address, Type type, Operand value)
+    {
+        Operand target = Target(address, type);
+        target.SetObjectValue(WrapValue(value, address.IsReference() ? target.GetClrType() : type).GetObjectValue());
+    }
+
+    /// <summary>
     /// Whether the relation that a compare or compare-and-branch opcode names (beq, cgt.un, ...)
     /// holds between left and right.
     /// </summary>
     private bool Holds(string name, Operand left, Operand right)
     {
-        int order = Compare(left, right, name.EndsWith(".un", StringComparison.Ordinal), 0);
+        // Compare has no case for two pointers (UInt32, UInt64); their addresses give its default.
+        bool pointers = IsPointerCode(left.GetTypeCode()) && IsPointerCode(right.GetTypeCode());
+        int order = Compare(left, right, name.EndsWith(".un", StringComparison.Ordinal),
+            pointers ? left.ToUInt64().CompareTo(right.ToUInt64()) : 0);
         switch (name.Substring(1, 2))
         {
             case "eq":
@@ -471,6 +577,11 @@ public partial class Arithmetic
             default:
                 return order < 0;
         }
+    }
+
+    private static bool IsPointerCode(TypeCode code)
+    {
+        return code == TypeCode.UInt32 || code == TypeCode.UInt64;
     }
 
     /// <summary>

@@ -156,6 +156,113 @@ public static class Samples
     {
         value++;
     }
+
+    public static int FillAndSum(int count)
+    {
+        int[] values = new int[count];
+        for (int i = 0; i < values.Length; i++)
+        {
+            values[i] = i * i;
+        }
+        ref int first = ref values[0];
+        first += 100;
+        int[] weights = { 3, 1, 4, 1, 5, 9 };
+        string[] words = new string[] { "a", "bc" };
+        int sum = words[1].Length;
+        foreach (int value in values)
+        {
+            sum += value * weights[value % 6];
+        }
+        return sum;
+    }
+
+    public static int At(int[] values, int index)
+    {
+        return values[index];
+    }
+
+    public static int Boxing(int value, Color color)
+    {
+        object boxedValue = value;
+        object boxedColor = color;
+        object boxedPoint = new Point(value, 2);
+        int result = (int)boxedValue + (int)(Color)boxedColor + ((Point)boxedPoint).Y * 10;
+        if (boxedValue is int)
+        {
+            result += 100;
+        }
+        if (boxedColor is Color)
+        {
+            result += 1000;
+        }
+        if (boxedValue is string)
+        {
+            result += 10000;
+        }
+        return result;
+    }
+
+    public static Color Next(Color color)
+    {
+        return color + 1;
+    }
+
+    public static string AsText(object value)
+    {
+        return (string)value;
+    }
+
+    public static int SwapLocals(int a, int b)
+    {
+        int x = a;
+        int y = b;
+        Swap(ref x, ref y);
+        return x * 10 + y;
+    }
+
+    public static void Swap(ref int left, ref int right)
+    {
+        int kept = left;
+        left = right;
+        right = kept;
+    }
+
+    public static unsafe int SumFixed(int[] values)
+    {
+        int sum = 0;
+        fixed (int* start = values)
+        {
+            start[1] = 50;
+            for (int* item = start; item < start + values.Length; item++)
+            {
+                sum += *item;
+            }
+        }
+        return sum;
+    }
+
+    public static nint NativeMath(nint a, nuint b)
+    {
+        return a * 3 + (nint)(b / 2);
+    }
+
+    public static int Twice(int value)
+    {
+        return value * 2;
+    }
+
+    public static int CallTwice(int value)
+    {
+        Func<int, int> twice = Twice;
+        return twice(value) + 1;
+    }
+}
+
+public enum Color
+{
+    Red,
+    Green = 5,
+    Blue
 }
 
 public class Counter

@@ -1,0 +1,56 @@
+using System;
+using System.Reflection;
+using Xunit;
+
+public class ReferenceTests
+{
+    private static object Run(string name, params object[] arguments)
+    {
+        MethodInfo method = typeof(Samples).GetMethod(name);
+        return new Arithmetic(typeof(Samples).Module).Invoke(method, null, arguments);
+    }
+
+    [Fact]
+    public void Arrays()
+    {
+        Assert.Equal(Samples.FillAndSum(7), Run("FillAndSum", 7));
+    }
+
+    [Fact]
+    public void ArrayIndexPastTheEndThrows()
+    {
+        Assert.Throws<IndexOutOfRangeException>(() => Run("At", new int[3], 3));
+    }
+
+    [Fact]
+    public void BoxingEnumsAndStructs()
+    {
+        Assert.Equal(Samples.Boxing(7, Color.Green), Run("Boxing", 7, Color.Green));
+        Assert.Equal(Color.Blue, Run("Next", Color.Green));
+        Assert.Equal("text", Run("AsText", "text"));
+        Assert.Throws<InvalidCastException>(() => Run("AsText", 5));
+    }
+
+    [Fact]
+    public void ReferencesAndPointers()
+    {
+        Assert.Equal(21, Run("SwapLocals", 1, 2));
+        object[] arguments = { 3, 4 };
+        Run("Swap", arguments);
+        Assert.Equal(new object[] { 4, 3 }, arguments);
+
+        // The interpreter does not pin the array of a fixed statement, so this one never moves.
+        int[] values = GC.AllocateArray<int>(4, pinned: true);
+        values[0] = 1;
+        values[3] = 7;
+        Assert.Equal(58, Run("SumFixed", values));
+        Assert.Equal(50, values[1]);
+        Assert.Equal((nint)(-9 + 5), Run("NativeMath", (nint)(-3), (nuint)11));
+    }
+
+    [Fact]
+    public void DelegateFromStaticMethod()
+    {
+        Assert.Equal(13, Run("CallTwice", 6));
+    }
+}
