@@ -579,11 +579,6 @@ public partial class Arithmetic
         }
     }
 
-    private static bool IsPointerCode(TypeCode code)
-    {
-        return code == TypeCode.UInt32 || code == TypeCode.UInt64;
-    }
-
     /// <summary>
     /// The type that an opcode's suffix names: i1, u1, ..., r8, i (IntPtr), u (UIntPtr), ref.
     /// </summary>

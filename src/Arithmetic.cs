@@ -14,8 +14,8 @@ public partial class Arithmetic
         TypeCode rightType = right.GetTypeCode();
         bool leftInteger = leftType == TypeCode.Int32 || leftType == TypeCode.Int64;
         bool rightInteger = rightType == TypeCode.Int32 || rightType == TypeCode.Int64;
-        bool leftPointer = leftType == TypeCode.UInt32 || leftType == TypeCode.UInt64;
-        bool rightPointer = rightType == TypeCode.UInt32 || rightType == TypeCode.UInt64;
+        bool leftPointer = IsPointerCode(leftType);
+        bool rightPointer = IsPointerCode(rightType);
         if (leftInteger && rightInteger)
         {
             return leftType == rightType ? leftType : TypeCode.Int64;
@@ -37,6 +37,14 @@ public partial class Arithmetic
             return rightType;
         }
         throw new InvalidOperationException();
+    }
+
+    /// <summary>
+    /// A pointer (PointerValue) reports the unsigned code of its width.
+    /// </summary>
+    private static bool IsPointerCode(TypeCode code)
+    {
+        return code == TypeCode.UInt32 || code == TypeCode.UInt64;
     }
 
     private unsafe Operand Add(Operand left, Operand right, bool checkOverflow, bool unsigned)

@@ -1,14 +1,8 @@
-using System.Reflection;
 using Xunit;
+using static Interpreted;
 
 public class InvokeTests
 {
-    private static object Run(string name, params object[] arguments)
-    {
-        MethodInfo method = typeof(Samples).GetMethod(name);
-        return new Arithmetic(typeof(Samples).Module).Invoke(method, null, arguments);
-    }
-
     [Fact]
     public void RunsLocalsBranchesAndSwitch()
     {

@@ -1,15 +1,9 @@
 using System;
-using System.Reflection;
 using Xunit;
+using static Interpreted;
 
 public class NumberTests
 {
-    private static object Run(string name, params object[] arguments)
-    {
-        MethodInfo method = typeof(Samples).GetMethod(name);
-        return new Arithmetic(typeof(Samples).Module).Invoke(method, null, arguments);
-    }
-
     [Fact]
     public void Arithmetic()
     {
