@@ -361,6 +361,8 @@ public partial class Arithmetic
                     return checked ((int) this.floatValue);
                 case TypeCode.UInt32:
                     return checked ((uint) this.floatValue);
+                case TypeCode.Int64:
+                    return checked ((long) this.floatValue);
                 case TypeCode.UInt64:
                     return checked ((ulong) this.floatValue);
                 default:

@@ -558,10 +558,15 @@ public partial class Arithmetic
     /// </summary>
     private bool Holds(string name, Operand left, Operand right)
     {
+        bool unsigned = name.EndsWith(".un", StringComparison.Ordinal);
+        // A pair with a NaN in it is unordered: the .un forms hold for it, the others do not.
+        if (IsNaN(left) || IsNaN(right))
+        {
+            return unsigned;
+        }
         // Compare has no case for two pointers (UInt32, UInt64); their addresses give its default.
         bool pointers = IsPointerCode(left.GetTypeCode()) && IsPointerCode(right.GetTypeCode());
-        int order = Compare(left, right, name.EndsWith(".un", StringComparison.Ordinal),
-            pointers ? left.ToUInt64().CompareTo(right.ToUInt64()) : 0);
+        int order = Compare(left, right, unsigned, pointers ? left.ToUInt64().CompareTo(right.ToUInt64()) : 0);
         switch (name.Substring(1, 2))
         {
             case "eq":
@@ -577,6 +582,12 @@ public partial class Arithmetic
             default:
                 return order < 0;
         }
+    }
+
+    private static bool IsNaN(Operand value)
+    {
+        TypeCode code = value.GetTypeCode();
+        return (code == TypeCode.Single || code == TypeCode.Double) && double.IsNaN(value.ToDouble());
     }
 
     /// <summary>

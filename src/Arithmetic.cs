@@ -378,7 +378,7 @@ public partial class Arithmetic
 
     /// <summary>
     /// The branch follows only the left operand's type code, and the right operand is converted to
-    /// that width. Float operands fall through to the default case and throw.
+    /// that width. Float operands give the floating-point remainder, whose sign follows the dividend.
     /// </summary>
     private Operand Remainder(Operand left, Operand right, bool unsigned)
     {
@@ -403,6 +403,18 @@ public partial class Arithmetic
                     return new Int64Value((long)(a % b));
                 }
                 return new Int64Value(left.ToInt64() % right.ToInt64());
+            case TypeCode.Single:
+            {
+                float a = (unsigned ? left.ToUnsigned() : left).ToSingle();
+                float b = (unsigned ? right.ToUnsigned() : right).ToSingle();
+                return new FloatValue(a % b);
+            }
+            case TypeCode.Double:
+            {
+                double a = (unsigned ? left.ToUnsigned() : left).ToDouble();
+                double b = (unsigned ? right.ToUnsigned() : right).ToDouble();
+                return new DoubleValue(a % b);
+            }
             default:
                 throw new InvalidOperationException();
         }

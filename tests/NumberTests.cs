@@ -12,6 +12,8 @@ public class NumberTests
         Assert.Equal(Samples.DoubleMath(2.5, 0.5), Run("DoubleMath", 2.5, 0.5));
         Assert.Equal(Samples.UnsignedMath(2000000000u, 2u), Run("UnsignedMath", 2000000000u, 2u));
         Assert.Equal(Samples.CheckedMath(-7, 9), Run("CheckedMath", -7, 9));
+        Assert.Equal(-1.5, Run("Remainder", -7.5, 2.0));
+        Assert.Equal(1.5f, Run("FloatRemainder", 7.5f, 2f));
     }
 
     [Fact]
@@ -31,6 +33,9 @@ public class NumberTests
         }
         Assert.Equal(Samples.Flags(-1, 2, 1.5, 2.5), Run("Flags", -1, 2, 1.5, 2.5));
         Assert.Equal(Samples.Flags(3, 3, 2.5, 1.5), Run("Flags", 3, 3, 2.5, 1.5));
+        // A pair with a NaN in it is unordered: only the .un compares and branches hold.
+        Assert.Equal(Samples.Unordered(double.NaN, 2.0), Run("Unordered", double.NaN, 2.0));
+        Assert.Equal(Samples.Unordered(2.0, double.NaN), Run("Unordered", 2.0, double.NaN));
     }
 
     [Fact]
@@ -38,6 +43,7 @@ public class NumberTests
     {
         Assert.Equal(Samples.Conversions(-200, 70000L, -3.75), Run("Conversions", -200, 70000L, -3.75));
         Assert.Equal(Samples.CheckedConversions(200, -100L, 1e9, 3000000u), Run("CheckedConversions", 200, -100L, 1e9, 3000000u));
+        Assert.Equal(12L, Run("CheckedLong", 12.5f));
     }
 
     [Fact]
@@ -47,7 +53,6 @@ public class NumberTests
         Assert.Throws<OverflowException>(() => Run("UnsignedMath", 0u, 2u));
         Assert.Throws<OverflowException>(() => Run("CheckedConversions", 300, 0L, 0.0, 0u));
         Assert.Throws<DivideByZeroException>(() => Run("IntMath", 1, 0));
-        // Remainder has no floating-point case: a pair of doubles has no result there.
-        Assert.Throws<InvalidOperationException>(() => Run("Remainder", 7.5, 2.0));
+        Assert.Throws<OverflowException>(() => Run("CheckedLong", -3e19f));
     }
 }

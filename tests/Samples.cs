@@ -57,6 +57,11 @@ public static class Samples
         return a % b;
     }
 
+    public static float FloatRemainder(float a, float b)
+    {
+        return a % b;
+    }
+
     public static int IntBits(int a, int b)
     {
         return ((a & b) | (a ^ b)) + (~a << 3) + (a >> 1) + (int)((uint)a >> 28) - -b;
@@ -98,6 +103,24 @@ public static class Samples
             + (unsignedLess ? 16 : 0) + (doubleLess ? 32 : 0);
     }
 
+    public static int Unordered(double a, double b)
+    {
+        int result = 0;
+        if (a < b) result |= 1;
+        if (a > b) result |= 2;
+        if (a <= b) result |= 4;
+        if (a >= b) result |= 8;
+        if (a == b) result |= 16;
+        if (a != b) result |= 32;
+        if (!(a < b)) result |= 64;
+        if (!(a >= b)) result |= 128;
+        bool less = a < b;
+        bool greater = a > b;
+        bool notLess = !(a < b);
+        bool notGreater = !(a > b);
+        return result + (less ? 256 : 0) + (greater ? 512 : 0) + (notLess ? 1024 : 0) + (notGreater ? 2048 : 0);
+    }
+
     public static double Conversions(int a, long b, double c)
     {
         return (sbyte)a + (byte)a + (short)b + (ushort)b + (int)c + (uint)a + (long)c + (double)(ulong)b
@@ -107,6 +130,11 @@ public static class Samples
     public static long CheckedConversions(int a, long b, double c, uint d)
     {
         return checked((byte)a + (sbyte)b + (int)c + (long)d + (int)d + (ushort)(uint)a + (nint)c);
+    }
+
+    public static long CheckedLong(float value)
+    {
+        return checked((long)value);
     }
 
     public static string Greet(string name)
