@@ -320,9 +320,10 @@ public partial class Arithmetic
 		}
 		else if (method.Name.Equals("GetValueOrDefault", StringComparison.Ordinal))
 		{
+			// Without a value, GetValueOrDefault(d) gives d, and GetValueOrDefault() default(T).
 			if (instance == null)
 			{
-				instance = Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
+				instance = arguments.Length == 1 ? arguments[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
 			}
 			result = instance;
 		}

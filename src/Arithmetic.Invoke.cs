@@ -366,8 +366,7 @@ public partial class Arithmetic
                     stack.Push(new MethodBaseAccessor(GetCachedMethod((int)operand)));
                     break;
                 case "ldvirtftn":
-                    PopValue();
-                    stack.Push(new MethodBaseAccessor(GetCachedMethod((int)operand)));
+                    stack.Push(new MethodBaseAccessor(Implementation(GetCachedMethod((int)operand), PopValue().GetObjectValue().GetType())));
                     break;
                 case "ldfld":
                 case "ldsfld":
@@ -472,6 +471,30 @@ public partial class Arithmetic
         if (returnType != typeof(void))
         {
             stack.Push(WrapValue(result, returnType).AsNumeric());
+        }
+    }
+
+    /// <summary>
+    /// ldvirtftn: the method that an instance of type runs for method, the implementation of an
+    /// interface method or the override of a virtual one.
+    /// </summary>
+    private static MethodBase Implementation(MethodBase method, Type type)
+    {
+        if (method.DeclaringType.IsInterface)
+        {
+            InterfaceMapping map = type.GetInterfaceMap(method.DeclaringType);
+            return map.TargetMethods[Array.IndexOf(map.InterfaceMethods, method)];
+        }
+        MethodInfo definition = ((MethodInfo)method).GetBaseDefinition();
+        for (; ; type = type.BaseType)
+        {
+            foreach (MethodInfo candidate in type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if (candidate.GetBaseDefinition().Equals(definition))
+                {
+                    return candidate;
+                }
+            }
         }
     }
 

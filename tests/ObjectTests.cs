@@ -23,6 +23,8 @@ public class ObjectTests
     {
         Assert.Equal(6, Run("NullableSum", 5));
         Assert.Equal(-1, Run("NullableSum", new object[] { null }));
+        Assert.Equal(5, Run("Coalesce", 5));
+        Assert.Equal(-7, Run("Coalesce", new object[] { null }));
         Assert.Equal(5, Run("NullableValue", 5));
         Assert.Throws<InvalidOperationException>(() => Run("NullableValue", new object[] { null }));
     }

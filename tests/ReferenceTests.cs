@@ -43,8 +43,11 @@ public class ReferenceTests
     }
 
     [Fact]
-    public void DelegateFromStaticMethod()
+    public void Delegates()
     {
         Assert.Equal(13, Run("CallTwice", 6));
+        // A virtual or interface method's delegate runs the instance's own implementation.
+        Assert.Equal("woof416", Run("Speak", true));
+        Assert.Equal("tweet216", Run("Speak", false));
     }
 }

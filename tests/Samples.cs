@@ -157,6 +157,11 @@ public static class Samples
         return value.HasValue ? value.GetValueOrDefault() + 1 : value.GetValueOrDefault() - 1;
     }
 
+    public static int Coalesce(int? value)
+    {
+        return value ?? -7;
+    }
+
     public static int NullableValue(int? value)
     {
         return value.Value;
@@ -283,6 +288,67 @@ public static class Samples
     {
         Func<int, int> twice = Twice;
         return twice(value) + 1;
+    }
+
+    public static string Speak(bool dog)
+    {
+        Animal animal = dog ? new Dog() : new Bird();
+        Func<string> speak = animal.Speak;
+        Func<int> legs = animal.Legs;
+        IShape shape = new Square(4);
+        Func<int> area = shape.Area;
+        return speak() + legs() + area();
+    }
+}
+
+public abstract class Animal
+{
+    public abstract string Speak();
+
+    public virtual int Legs()
+    {
+        return 4;
+    }
+}
+
+public class Dog : Animal
+{
+    public override string Speak()
+    {
+        return "woof";
+    }
+}
+
+public class Bird : Animal
+{
+    public override string Speak()
+    {
+        return "tweet";
+    }
+
+    public override int Legs()
+    {
+        return 2;
+    }
+}
+
+public interface IShape
+{
+    int Area();
+}
+
+public class Square : IShape
+{
+    private readonly int side;
+
+    public Square(int side)
+    {
+        this.side = side;
+    }
+
+    public int Area()
+    {
+        return side * side;
     }
 }
 
