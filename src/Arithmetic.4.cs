@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 
 public partial class Arithmetic
@@ -706,9 +707,12 @@ public partial class Arithmetic
         {
             return typeof(ValueType);
         }
+		/// <summary>
+		/// A copy of a struct is a new box, so a change to the copy leaves the original as it is.
+		/// </summary>
 		public override Operand Clone()
         {
-            return new StructValue(this.boxedValue);
+            return new StructValue(RuntimeHelpers.GetObjectValue(this.boxedValue));
         }
 		public override object GetObjectValue()
         {

@@ -62,10 +62,15 @@ public partial class Arithmetic
 
     private sealed class FieldAccessor : NonNullBase
     {
-        public FieldAccessor(FieldInfo field, object instance)
+        /// <summary>
+        /// owner, when it is a reference, names the struct that instance copies, and takes the
+        /// changed copy back after each write.
+        /// </summary>
+        public FieldAccessor(FieldInfo field, object instance, Operand? owner)
         {
             this.field = field;
             this.instance = instance;
+            this.owner = owner;
         }
 
         public override Type GetClrType()
@@ -79,7 +84,7 @@ public partial class Arithmetic
         /// </summary>
         public override Operand Clone()
         {
-            return new FieldAccessor(field, instance);
+            return new FieldAccessor(field, instance, owner);
         }
 
         /// <summary>
@@ -93,10 +98,15 @@ public partial class Arithmetic
         public override void SetObjectValue(object? value)
         {
             field.SetValue(instance, value);
+            if (owner != null && owner.IsReference())
+            {
+                owner.SetObjectValue(instance);
+            }
         }
 
         private FieldInfo field;
         private object instance;
+        private Operand? owner;
     }
 
     private sealed partial class ArrayElement : NonNullBase

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
 
 public partial class Arithmetic
 {
@@ -352,7 +353,8 @@ public partial class Arithmetic
                     {
                         throw new InvalidCastException();
                     }
-                    stack.Push(WrapValue(instance, type).AsNumeric());
+                    // unbox.any gives a struct of its own, not the box.
+                    stack.Push(WrapValue(instance, type).Clone().AsNumeric());
                     break;
                 }
                 case "isinst":
@@ -372,8 +374,7 @@ public partial class Arithmetic
                 case "ldsfld":
                 {
                     FieldInfo field = GetCachedField((int)operand);
-                    object instance = name == "ldfld" ? PopValue().GetObjectValue() : null;
-                    stack.Push(WrapValue(field.GetValue(instance), field.FieldType).AsNumeric());
+                    stack.Push(WrapValue(FieldReference(field, name == "ldfld").GetObjectValue(), field.FieldType).AsNumeric());
                     break;
                 }
                 case "stfld":
@@ -381,17 +382,18 @@ public partial class Arithmetic
                 {
                     FieldInfo field = GetCachedField((int)operand);
                     Operand fieldValue = PopValue();
-                    object instance = name == "stfld" ? PopValue().GetObjectValue() : null;
-                    field.SetValue(instance, WrapValue(fieldValue, field.FieldType).GetObjectValue());
+                    FieldReference(field, name == "stfld").SetObjectValue(WrapValue(fieldValue, field.FieldType).GetObjectValue());
                     break;
                 }
                 case "ldflda":
                 case "ldsflda":
                 {
-                    FieldInfo field = GetCachedField((int)operand);
-                    stack.Push(new FieldAccessor(field, name == "ldflda" ? PopValue().GetObjectValue() : null));
+                    stack.Push(FieldReference(GetCachedField((int)operand), name == "ldflda"));
                     break;
                 }
+                case "sizeof":
+                    stack.Push(new IntValue(RuntimeHelpers.SizeOf(GetCachedType((int)operand).TypeHandle)));
+                    break;
                 case "conv.r.un":
                     stack.Push(WrapValue(PopValue().ToUnsigned(), typeof(double)).AsNumeric());
                     break;
@@ -457,11 +459,19 @@ public partial class Arithmetic
         }
         Dictionary<int, Operand> byRefArguments = new Dictionary<int, Operand>();
         object[] arguments = PopArguments(method.GetParameters(), byRefArguments);
-        object instance = method.IsStatic ? null : PopValue().GetObjectValue();
+        Operand owner = method.IsStatic ? null : Owner(PopValue(), method.DeclaringType);
+        object instance = owner?.GetObjectValue();
         object result = null;
         if (!HandleNullableAccess(method, instance, ref result, arguments))
         {
             result = method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments, null);
+            // A struct's method changed the copy that a reference handed out: the copy goes back.
+            // A readonly struct or member changes nothing, and may sit in a readonly field.
+            if (owner != null && owner.IsReference() && instance is ValueType
+                && !instance.GetType().IsDefined(typeof(IsReadOnlyAttribute), false) && !method.IsDefined(typeof(IsReadOnlyAttribute), false))
+            {
+                owner.SetObjectValue(instance);
+            }
         }
         foreach (KeyValuePair<int, Operand> pair in byRefArguments)
         {
@@ -558,11 +568,31 @@ public partial class Arithmetic
     }
 
     /// <summary>
-    /// ldind.* and ldobj: the value of type type at address.
+    /// ldind.* and ldobj: a copy of the value of type type at address.
     /// </summary>
     private Operand Load(Operand address, Type type)
     {
-        return WrapValue(Target(address, type).GetObjectValue(), type).AsNumeric();
+        return WrapValue(Target(address, type).GetObjectValue(), type).Clone().AsNumeric();
+    }
+
+    /// <summary>
+    /// ldfld, stfld and ldflda (and their static forms) work through a reference to the field, on
+    /// the instance that they pop; a write through it reaches a struct that a reference names.
+    /// </summary>
+    private FieldAccessor FieldReference(FieldInfo field, bool hasInstance)
+    {
+        Operand owner = hasInstance ? Owner(PopValue(), field.DeclaringType) : null;
+        return new FieldAccessor(field, owner?.GetObjectValue(), owner);
+    }
+
+    /// <summary>
+    /// The instance of a field or a method of type: an object, a struct or a reference to one as it
+    /// is, or the struct that a pointer (a number) points to.
+    /// </summary>
+    private static Operand Owner(Operand owner, Type type)
+    {
+        TypeCode code = owner.GetTypeCode();
+        return code == TypeCode.Object || code == TypeCode.Empty ? owner : Target(owner, type);
     }
 
     /// <summary>

@@ -33,11 +33,17 @@ public class ObjectTests
     public void ObjectsAndStructs()
     {
         Assert.Equal(Samples.Build(3, 4), Run("Build", 3, 4));
+        // A copy of a struct (ldloc, unbox.any) changes apart from the original.
+        Assert.Equal(Samples.CopyStruct(1, 2), Run("CopyStruct", 1, 2));
     }
 
     [Fact]
     public void InstanceStaticAndReferencedFields()
     {
         Assert.Equal(8015, Run("Fields", 7));
+        // stfld and calls on a struct in a field or an array element change that struct.
+        Assert.Equal(Samples.WriteThroughReferences(3), Run("WriteThroughReferences", 3));
+        // A readonly struct or member on a readonly field is not written back.
+        Assert.Equal(305, Run("DayAfter", 4));
     }
 }

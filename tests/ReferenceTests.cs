@@ -39,6 +39,9 @@ public class ReferenceTests
         values[3] = 7;
         Assert.Equal(58, Run("SumFixed", values));
         Assert.Equal(50, values[1]);
+        Point[] points = GC.AllocateArray<Point>(2, pinned: true);
+        Assert.Equal(Samples.PointToStruct(new Point[2]), Run("PointToStruct", points));
+        Assert.Equal(new Point(5, 0), points[0]);
         Assert.Equal((nint)(-9 + 5), Run("NativeMath", (nint)(-3), (nuint)11));
     }
 

@@ -3,6 +3,9 @@ using System;
 // The small methods that the tests run through the interpreter.
 public static class Samples
 {
+    private static readonly DateTime Start = new DateTime(2020, 1, 1);
+    private static readonly Point Origin = new Point(1, 2);
+
     public static int Pick(int first, int second, bool takeSecond)
     {
         int a = first;
@@ -175,6 +178,38 @@ public static class Samples
         return counter.Value * 100 + point.X + point.Y + empty.X + new Point(b, a).X * 1000;
     }
 
+    public static int CopyStruct(int a, int b)
+    {
+        Point first = new Point(a, b);
+        Point second = first;
+        second.X = 99;
+        second.Grow(1);
+        object boxed = first;
+        Point unboxed = (Point)boxed;
+        unboxed.Y = 7;
+        ref Point alias = ref first;
+        Point third = alias;
+        third.X = 8;
+        return first.X * 10000 + first.Y * 1000 + second.X + ((Point)boxed).Y * 100 + third.X;
+    }
+
+    public static int WriteThroughReferences(int a)
+    {
+        Holder holder = new Holder();
+        holder.Position.X = a;
+        holder.Position.Grow(1);
+        Point[] points = new Point[3];
+        points[1].Y = a;
+        points[1].Y += 2;
+        points[2].Grow(a);
+        return holder.Position.X * 10000 + holder.Position.Y * 1000 + points[1].Y * 10 + points[2].X;
+    }
+
+    public static int DayAfter(int days)
+    {
+        return Start.AddDays(days).Day + Origin.Sum() * 100;
+    }
+
     public static int Fields(int a)
     {
         Counter counter = new Counter(0);
@@ -272,6 +307,17 @@ public static class Samples
             }
         }
         return sum;
+    }
+
+    public static unsafe int PointToStruct(Point[] items)
+    {
+        fixed (Point* start = items)
+        {
+            start->X = 5;
+            start[1].Y = 7;
+            start[1].Grow(1);
+            return start->X + start[1].Y * 10 + (*start).X * 100 + items[1].X * 1000;
+        }
     }
 
     public static nint NativeMath(nint a, nuint b)
@@ -380,4 +426,20 @@ public struct Point
         X = x;
         Y = y;
     }
+
+    public readonly int Sum()
+    {
+        return X + Y;
+    }
+
+    public void Grow(int by)
+    {
+        X += by;
+        Y += by;
+    }
+}
+
+public class Holder
+{
+    public Point Position;
 }
