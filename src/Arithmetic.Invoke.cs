@@ -50,7 +50,7 @@ public partial class Arithmetic
             argumentTypes[index + first] = type;
             argumentValues[index + first] = type.IsByRef
                 ? new HandleRef(WrapValue(arguments[index], type.GetElementType()))
-                : WrapValue(arguments[index], type);
+                : WrapValue(arguments[index], type).Clone();
         }
 
         MethodBody body = method.GetMethodBody();

@@ -35,6 +35,9 @@ public class ObjectTests
         Assert.Equal(Samples.Build(3, 4), Run("Build", 3, 4));
         // A copy of a struct (ldloc, unbox.any) changes apart from the original.
         Assert.Equal(Samples.CopyStruct(1, 2), Run("CopyStruct", 1, 2));
+        object point = new Point(1, 2);
+        Assert.Equal(2, Run("Grown", point));
+        Assert.Equal(new Point(1, 2), point);
     }
 
     [Fact]

@@ -193,6 +193,12 @@ public static class Samples
         return first.X * 10000 + first.Y * 1000 + second.X + ((Point)boxed).Y * 100 + third.X;
     }
 
+    public static int Grown(Point point)
+    {
+        point.Grow(1);
+        return point.X;
+    }
+
     public static int WriteThroughReferences(int a)
     {
         Holder holder = new Holder();
