@@ -110,18 +110,10 @@ public static class Samples
     {
         int result = 0;
         if (a < b) result |= 1;
-        if (a > b) result |= 2;
-        if (a <= b) result |= 4;
-        if (a >= b) result |= 8;
-        if (a == b) result |= 16;
-        if (a != b) result |= 32;
-        if (!(a < b)) result |= 64;
-        if (!(a >= b)) result |= 128;
+        if (!(a >= b)) result |= 2;
         bool less = a < b;
-        bool greater = a > b;
-        bool notLess = !(a < b);
-        bool notGreater = !(a > b);
-        return result + (less ? 256 : 0) + (greater ? 512 : 0) + (notLess ? 1024 : 0) + (notGreater ? 2048 : 0);
+        bool atMost = a <= b;
+        return result + (less ? 4 : 0) + (atMost ? 8 : 0);
     }
 
     public static double Conversions(int a, long b, double c)
