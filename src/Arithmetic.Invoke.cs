@@ -176,6 +176,8 @@ public partial class Arithmetic
             switch (name)
             {
                 case "nop":
+                case "volatile.":
+                case "readonly.":
                     break;
                 case "ldarg":
                     stack.Push(arguments[operand].Clone().AsNumeric());

@@ -43,7 +43,7 @@ public class ObjectTests
     [Fact]
     public void InstanceStaticAndReferencedFields()
     {
-        Assert.Equal(8015, Run("Fields", 7));
+        Assert.Equal(908015, Run("Fields", 7));
         // stfld and calls on a struct in a field or an array element change that struct.
         Assert.Equal(Samples.WriteThroughReferences(3), Run("WriteThroughReferences", 3));
         // A readonly struct or member on a readonly field is not written back.

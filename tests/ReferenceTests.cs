@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Xunit;
 using static Interpreted;
 
@@ -8,6 +9,9 @@ public class ReferenceTests
     public void Arrays()
     {
         Assert.Equal(Samples.FillAndSum(7), Run("FillAndSum", 7));
+        // readonly. before the ldelema of a T[] element whose method is called.
+        MethodInfo text = typeof(Samples).GetMethod("Text").MakeGenericMethod(typeof(int));
+        Assert.Equal("5", new Arithmetic(typeof(Samples).Module).Invoke(text, null, new object[] { new[] { 4, 5 }, 1 }));
     }
 
     [Fact]

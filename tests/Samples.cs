@@ -215,7 +215,9 @@ public static class Samples
         Counter.Total = a * 2;
         Increment(ref counter.Value);
         Increment(ref Counter.Total);
-        return counter.Value * 1000 + Counter.Total;
+        Counter.Ticks = a;
+        Counter.Ticks += 2;
+        return Counter.Ticks * 100000 + counter.Value * 1000 + Counter.Total;
     }
 
     public static void Increment(ref int value)
@@ -245,6 +247,11 @@ public static class Samples
     public static int At(int[] values, int index)
     {
         return values[index];
+    }
+
+    public static string Text<T>(T[] items, int index)
+    {
+        return items[index].ToString();
     }
 
     public static int Boxing(int value, Color color)
@@ -406,6 +413,7 @@ public enum Color
 public class Counter
 {
     public static int Total;
+    public static volatile int Ticks;
     public int Value;
 
     public Counter(int value)
