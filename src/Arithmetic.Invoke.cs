@@ -176,8 +176,11 @@ public partial class Arithmetic
             switch (name)
             {
                 case "nop":
+                // The prefixes only tell the JIT about the next opcode, which does the work. After
+                // constrained., the instance below the arguments is a reference, which Call reads through.
                 case "volatile.":
                 case "readonly.":
+                case "constrained.":
                     break;
                 case "ldarg":
                     stack.Push(arguments[operand].Clone().AsNumeric());
@@ -303,9 +306,6 @@ public partial class Arithmetic
                 case "ldtoken":
                     stack.Push(new StructValue(ResolveHandle((int)operand)));
                     break;
-                case "constrained.":
-                    // The instance below the arguments is a reference, which Call reads through.
-                    break;
                 case "call":
                 case "callvirt":
                     Call(GetCachedMethod((int)operand));
@@ -389,10 +389,8 @@ public partial class Arithmetic
                 }
                 case "ldflda":
                 case "ldsflda":
-                {
                     stack.Push(FieldReference(GetCachedField((int)operand), name == "ldflda"));
                     break;
-                }
                 case "sizeof":
                     stack.Push(new IntValue(RuntimeHelpers.SizeOf(GetCachedType((int)operand).TypeHandle)));
                     break;
