@@ -327,6 +327,11 @@ public partial class Arithmetic
 			}
 			result = instance;
 		}
+		else
+		{
+			// Other members (ToString, Equals, ...) are the real call's to make.
+			return false;
+		}
 		return true;
 	}
 }

@@ -43,7 +43,7 @@ public partial class Arithmetic
                     // Int64 always fits. Unsigned zero-extends, so -1 becomes 4294967295.
                     return unsigned ? (long) (uint) intValue : (long) intValue;
                 case TypeCode.UInt64:
-                    return unsigned ? (uint) intValue : checked ((uint) intValue);
+                    return unsigned ? (ulong) (uint) intValue : checked ((ulong) intValue);
                 case TypeCode.Double:
                     // With unsigned set, -1 becomes 4294967295.0.
                     return unsigned ? (double) (uint) intValue : (double) intValue;
@@ -365,6 +365,8 @@ public partial class Arithmetic
                     return checked ((long) this.floatValue);
                 case TypeCode.UInt64:
                     return checked ((ulong) this.floatValue);
+                case TypeCode.Double:
+                    return (double) this.floatValue;
                 default:
                     throw new ArgumentException();
             }
@@ -405,9 +407,7 @@ public partial class Arithmetic
 
         public override void SetObjectValue(object value)
         {
-            // A direct unbox: only a boxed double is accepted. A boxed int throws
-            // InvalidCastException, and null throws NullReferenceException.
-            this.doubleValue = (double) value;
+            this.doubleValue = System.Convert.ToDouble(value);
         }
 
         public override bool ToBoolean()

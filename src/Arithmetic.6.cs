@@ -282,8 +282,19 @@ public partial class Arithmetic
                     long rightValue = right.ToInt642();
                     return new Int64Value(leftValue % rightValue);
                 }
-            // Single, Double and pointer type codes all land here, so floating remainder is
-            // rejected.
+            case TypeCode.Single:
+                {
+                    float leftValue = (isUnsigned ? left.AsStackValue() : left).ToSingle();
+                    float rightValue = (isUnsigned ? right.AsStackValue() : right).ToSingle();
+                    return new SingleValue(leftValue % rightValue);
+                }
+            case TypeCode.Double:
+                {
+                    double leftValue = (isUnsigned ? left.AsStackValue() : left).ToDouble();
+                    double rightValue = (isUnsigned ? right.AsStackValue() : right).ToDouble();
+                    return new DoubleValue(leftValue % rightValue);
+                }
+            // Pointer type codes land here, so a pointer remainder is rejected.
             default:
                 throw new InvalidOperationException();
         }

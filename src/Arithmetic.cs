@@ -302,7 +302,7 @@ public partial class Arithmetic
             {
                 float a = (unsigned ? left.ToUnsigned() : left).ToSingle();
                 float b = (unsigned ? right.ToUnsigned() : right).ToSingle();
-                return new DoubleValue(a * b);
+                return new FloatValue(a * b);
             }
             case TypeCode.Double:
             {

@@ -94,7 +94,7 @@ public partial class BytecodeInterpreter
     /// </summary>
     private sealed class PinnedHandles : IDisposable
     {
-        private List<GCHandle> handles;
+        private List<GCHandle> handles = new List<GCHandle>();
 
         public void Dispose()
         {

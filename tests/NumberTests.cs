@@ -14,6 +14,8 @@ public class NumberTests
         Assert.Equal(Samples.CheckedMath(-7, 9), Run("CheckedMath", -7, 9));
         Assert.Equal(-1.5, Run("Remainder", -7.5, 2.0));
         Assert.Equal(1.5f, Run("FloatRemainder", 7.5f, 2f));
+        // A float product stays a float, rounded at each step.
+        Assert.Equal(Samples.FloatProduct(1.1f, 2.3f, 3.7f), Run("FloatProduct", 1.1f, 2.3f, 3.7f));
     }
 
     [Fact]

@@ -65,6 +65,11 @@ public static class Samples
         return a % b;
     }
 
+    public static double FloatProduct(float a, float b, float c)
+    {
+        return a * b * c;
+    }
+
     public static int IntBits(int a, int b)
     {
         return ((a & b) | (a ^ b)) + (~a << 3) + (a >> 1) + (int)((uint)a >> 28) - -b;
