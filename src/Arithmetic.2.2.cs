@@ -7,7 +7,7 @@ public partial class Arithmetic
 		switch (GetBinaryResultType(left, right))
 		{
 		case TypeCode.Int32:
-			return new IntValue(left.ToInt322() ^ right.ToInt322());
+			return new IntValue(left.ToInt32() ^ right.ToInt32());
 		case TypeCode.Int64:
 			return new Int64Value(left.ToInt64() ^ right.ToInt64());
 		case TypeCode.Single:
@@ -24,7 +24,7 @@ public partial class Arithmetic
 		switch (GetBinaryResultType(left, right))
 		{
 		case TypeCode.Int32:
-			return new IntValue(left.ToInt322() | right.ToInt322());
+			return new IntValue(left.ToInt32() | right.ToInt32());
 		case TypeCode.Int64:
 			return new Int64Value(left.ToInt64() | right.ToInt64());
 		case TypeCode.Single:
@@ -41,7 +41,7 @@ public partial class Arithmetic
 		switch (GetBinaryResultType(left, right))
 		{
 		case TypeCode.Int32:
-			return new IntValue(left.ToInt322() & right.ToInt322());
+			return new IntValue(left.ToInt32() & right.ToInt32());
 		case TypeCode.Int64:
 			return new Int64Value(left.ToInt64() & right.ToInt64());
 		case TypeCode.Single:
@@ -100,7 +100,7 @@ public partial class Arithmetic
 		{
 			result = isUnsigned
 				? left.ToUInt32().CompareTo(right.ToUInt32())
-				: left.ToInt322().CompareTo(right.ToInt322());
+				: left.ToInt32().CompareTo(right.ToInt32());
 		}
 		// CompareTo may return any magnitude, so the result is folded to its sign.
 		if (result < 0)
@@ -119,7 +119,7 @@ public partial class Arithmetic
 		switch (operand.GetTypeCode())
 		{
 		case TypeCode.Int32:
-			return new IntValue(~operand.ToInt322());
+			return new IntValue(~operand.ToInt32());
 		case TypeCode.Int64:
 			return new Int64Value(~operand.ToInt64());
 		default:
@@ -132,7 +132,7 @@ public partial class Arithmetic
 		switch (operand.GetTypeCode())
 		{
 		case TypeCode.Int32:
-			return new IntValue(-operand.ToInt322());
+			return new IntValue(-operand.ToInt32());
 		case TypeCode.Int64:
 			// Negating long.MinValue (or int.MinValue above) gives the same value back unless
 			// overflow checking is on.
@@ -155,17 +155,17 @@ public partial class Arithmetic
 			{
 				// Logical shift fills with zeros: -8 shifted right by 1 gives 2147483644, while
 				// the signed form below gives -4.
-				return new IntValue((int)(value.ToUInt32() >> (count.ToInt322() & 31)));
+				return new IntValue((int)(value.ToUInt32() >> (count.ToInt32() & 31)));
 			}
-			return new IntValue(value.ToInt322() >> (count.ToInt322() & 31));
+			return new IntValue(value.ToInt32() >> (count.ToInt32() & 31));
 		case TypeCode.Int64:
 			if (isUnsigned)
 			{
-				return new Int64Value((long)(value.ToUInt64() >> (count.ToInt322() & 63)));
+				return new Int64Value((long)(value.ToUInt64() >> (count.ToInt32() & 63)));
 			}
 			// The count is masked to 0..63, so shifting by 65 shifts by 1. The Int32 case masks to
 			// 0..31.
-			return new Int64Value(value.ToInt64() >> (count.ToInt322() & 63));
+			return new Int64Value(value.ToInt64() >> (count.ToInt32() & 63));
 		default:
 			throw new InvalidOperationException();
 		}
@@ -176,9 +176,9 @@ public partial class Arithmetic
 		switch (value.GetTypeCode())
 		{
 		case TypeCode.Int32:
-			return new IntValue(value.ToInt322() << (count.ToInt322() & 31));
+			return new IntValue(value.ToInt32() << (count.ToInt32() & 31));
 		case TypeCode.Int64:
-			return new Int64Value(value.ToInt64() << (count.ToInt322() & 63));
+			return new Int64Value(value.ToInt64() << (count.ToInt32() & 63));
 		default:
 			throw new InvalidOperationException();
 		}

@@ -60,7 +60,7 @@ public partial class Arithmetic
 		}
 		case TypeCode.Int32:
 		{
-			int intValue = operand == null ? Convert.ToInt32(value) : operand.ToInt322();
+			int intValue = operand == null ? Convert.ToInt32(value) : operand.ToInt32();
 			return new IntValue(intValue);
 		}
 		case TypeCode.UInt32:
@@ -139,7 +139,7 @@ public partial class Arithmetic
 		{
 			if (operand != null)
 			{
-				return new PointerValue(Pointer.Box(operand.ToPointer2(), type), type);
+				return new PointerValue(Pointer.Box(operand.ToPointer(), type), type);
 			}
 			// A null value becomes a null pointer of the requested pointer type.
 			void* address = value == null ? null : Pointer.Unbox(value);

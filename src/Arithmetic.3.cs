@@ -119,7 +119,7 @@ public partial class Arithmetic
             return (short) this.longValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int) this.longValue;
         }
@@ -267,7 +267,7 @@ public partial class Arithmetic
             return (short) this.floatValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             // Truncates toward zero: 2.7f gives 2 and -2.7f gives -2.
             return (int) this.floatValue;
@@ -426,7 +426,7 @@ public partial class Arithmetic
             return (short) this.doubleValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return (int) this.doubleValue;
         }

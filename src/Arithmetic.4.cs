@@ -157,7 +157,7 @@ public partial class Arithmetic
 		/// </summary>
 		public override ConvertibleValue AsNumeric()
         {
-            return new IntValue(this.ToInt322());
+            return new IntValue(this.ToInt32());
         }
 		public override sbyte ToSByte()
         {
@@ -175,7 +175,7 @@ public partial class Arithmetic
         {
             return (ushort)this.shortValue;
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (int)this.shortValue;
         }
@@ -208,7 +208,7 @@ public partial class Arithmetic
         }
 		public override ConvertibleValue AsNumeric()
         {
-            return new IntValue(this.ToInt322());
+            return new IntValue(this.ToInt32());
         }
 		public override sbyte ToSByte()
         {
@@ -229,7 +229,7 @@ public partial class Arithmetic
         {
             return this.ushortValue;
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (int)this.ushortValue;
         }
@@ -263,13 +263,13 @@ public partial class Arithmetic
         }
 		public override ConvertibleValue AsNumeric()
         {
-            return new IntValue(ToInt322());
+            return new IntValue(ToInt32());
         }
 		/// <summary>
 		/// true maps to 1 and false to 0. This is the only numeric conversion overridden in this
 		/// class.
 		/// </summary>
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (!this.boolValue) ? 0 : 1;
         }
@@ -299,7 +299,7 @@ public partial class Arithmetic
         }
 		public override ConvertibleValue AsNumeric()
         {
-            return new IntValue(ToInt322());
+            return new IntValue(ToInt32());
         }
 		public override sbyte ToSByte()
         {
@@ -317,7 +317,7 @@ public partial class Arithmetic
         {
             return this.charValue;
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (int)this.charValue;
         }
@@ -347,7 +347,7 @@ public partial class Arithmetic
         }
 		public override ConvertibleValue AsNumeric()
         {
-            return new IntValue(ToInt322());
+            return new IntValue(ToInt32());
         }
 		public override sbyte ToSByte()
         {
@@ -365,7 +365,7 @@ public partial class Arithmetic
         {
             return (ushort)this.byteValue;
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (int)this.byteValue;
         }
@@ -399,7 +399,7 @@ public partial class Arithmetic
         }
 		public override ConvertibleValue AsNumeric()
         {
-            return new IntValue(ToInt322());
+            return new IntValue(ToInt32());
         }
 		public override sbyte ToSByte()
         {
@@ -420,7 +420,7 @@ public partial class Arithmetic
         {
             return (ushort)this.sbyteValue;
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (int)this.sbyteValue;
         }
@@ -449,12 +449,12 @@ public partial class Arithmetic
             this.uintValue = Convert.ToUInt32(value);
         }
 		/// <summary>
-		/// The unchecked cast in ToInt322 turns values above int.MaxValue negative, so 4294967295
+		/// The unchecked cast in ToInt32 turns values above int.MaxValue negative, so 4294967295
 		/// becomes -1.
 		/// </summary>
 		public override ConvertibleValue AsNumeric()
         {
-            return new IntValue(ToInt322());
+            return new IntValue(ToInt32());
         }
 		public override sbyte ToSByte()
         {
@@ -473,7 +473,7 @@ public partial class Arithmetic
         {
             return (ushort)this.uintValue;
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (int)this.uintValue;
         }
@@ -525,7 +525,7 @@ public partial class Arithmetic
         {
             return (ushort)this.ulongValue;
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
             return (int)this.ulongValue;
         }
@@ -624,7 +624,7 @@ public partial class Arithmetic
         }
 		/// <summary>
 		/// stored and wrapped must change together. The numeric conversions and ConvertTo read
-		/// wrapped, while ToBoolean and ToPointer2 read stored.
+		/// wrapped, while ToBoolean and ToPointer read stored.
 		/// </summary>
 		public unsafe override void SetObjectValue(object value)
         {
@@ -646,9 +646,9 @@ public partial class Arithmetic
         {
             return this.wrapped.ToInt16();
         }
-		public override int ToInt322()
+		public override int ToInt32()
         {
-            return this.wrapped.ToInt322();
+            return this.wrapped.ToInt32();
         }
 		public override long ToInt64()
         {
@@ -689,7 +689,7 @@ public partial class Arithmetic
 		/// <summary>
 		/// Reads the boxed pointer directly rather than going through wrapped.
 		/// </summary>
-		public unsafe override void* ToPointer2()
+		public unsafe override void* ToPointer()
         {
             return Pointer.Unbox(this.stored);
         }

@@ -283,9 +283,9 @@ public partial class Arithmetic
             return inner.ToInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
         public override long ToInt64()
@@ -333,7 +333,7 @@ public partial class Arithmetic
             return inner.ToUIntPtr();
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return ((IntPtr)pointer).ToPointer();
         }
@@ -408,9 +408,9 @@ public partial class Arithmetic
             return inner.ToInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
         public override long ToInt64()
@@ -458,7 +458,7 @@ public partial class Arithmetic
             return pointer;
         }
 
-        public override unsafe void* ToPointer2()
+        public override unsafe void* ToPointer()
         {
             return ((UIntPtr)pointer).ToPointer();
         }
@@ -579,9 +579,9 @@ public partial class Arithmetic
             return inner.ToUInt16();
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
-            return inner.ToInt322();
+            return inner.ToInt32();
         }
 
         public override uint ToUInt32()
@@ -620,7 +620,7 @@ public partial class Arithmetic
                 return new IntPtr(ToInt64());
             }
 
-            return new IntPtr(ToInt322());
+            return new IntPtr(ToInt32());
         }
 
         public override nuint ToUIntPtr()

@@ -329,14 +329,14 @@ public partial class Arithmetic
                     break;
                 }
                 case "newarr":
-                    stack.Push(new ArrayValue(Array.CreateInstance(GetCachedType((int)operand), PopValue().ToInt322())));
+                    stack.Push(new ArrayValue(Array.CreateInstance(GetCachedType((int)operand), PopValue().ToInt32())));
                     break;
                 case "ldlen":
                     stack.Push(new NativeUIntValue((UIntPtr)((Array)PopValue().GetObjectValue()).Length));
                     break;
                 case "ldelema":
                 {
-                    int index = PopValue().ToInt322();
+                    int index = PopValue().ToInt32();
                     stack.Push(new ArrayElement((Array)PopValue().GetObjectValue(), index));
                     break;
                 }
@@ -423,14 +423,14 @@ public partial class Arithmetic
                     else if (name.StartsWith("ldelem", StringComparison.Ordinal))
                     {
                         // ldelem and ldelem.*: the array's own element type shapes the value.
-                        int index = PopValue().ToInt322();
+                        int index = PopValue().ToInt32();
                         Array array = (Array)PopValue().GetObjectValue();
                         stack.Push(WrapValue(array.GetValue(index), array.GetType().GetElementType()).AsNumeric());
                     }
                     else if (name.StartsWith("stelem", StringComparison.Ordinal))
                     {
                         Operand stored = PopValue();
-                        int index = PopValue().ToInt322();
+                        int index = PopValue().ToInt32();
                         Array array = (Array)PopValue().GetObjectValue();
                         array.SetValue(WrapValue(stored, array.GetType().GetElementType()).GetObjectValue(), index);
                     }
@@ -564,7 +564,7 @@ public partial class Arithmetic
     /// </summary>
     private static unsafe Operand Target(Operand address, Type type)
     {
-        return address.IsReference() ? address : new PointerAccessor(new IntPtr(address.ToPointer2()), type);
+        return address.IsReference() ? address : new PointerAccessor(new IntPtr(address.ToPointer()), type);
     }
 
     /// <summary>

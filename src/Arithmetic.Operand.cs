@@ -49,7 +49,7 @@ public partial class Arithmetic
             throw new InvalidOperationException();
         }
 
-        public virtual unsafe void* ToPointer2()
+        public virtual unsafe void* ToPointer()
         {
             throw new InvalidOperationException();
         }
@@ -94,7 +94,7 @@ public partial class Arithmetic
             return Convert.ToUInt16(GetObjectValue());
         }
 
-        public virtual int ToInt322()
+        public virtual int ToInt32()
         {
             return Convert.ToInt32(GetObjectValue());
         }
@@ -222,7 +222,7 @@ public partial class Arithmetic
             return (ushort)this.intValue;
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return this.intValue;
         }

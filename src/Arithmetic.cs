@@ -65,8 +65,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    int a = left.ToInt322();
-                    int b = right.ToInt322();
+                    int a = left.ToInt32();
+                    int b = right.ToInt32();
                     result = checkOverflow ? checked(a + b) : unchecked(a + b);
                 }
                 return new IntValue(result);
@@ -82,8 +82,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    int a = left.ToInt322();
-                    int b = right.ToInt322();
+                    int a = left.ToInt32();
+                    int b = right.ToInt32();
                     offset = checkOverflow ? checked(a + b) : unchecked(a + b);
                 }
                 PointerValue pointer = left.GetTypeCode() != resultType ? (PointerValue)right : (PointerValue)left;
@@ -166,8 +166,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    int a = left.ToInt322();
-                    int b = right.ToInt322();
+                    int a = left.ToInt32();
+                    int b = right.ToInt32();
                     result = checkOverflow ? checked(a - b) : unchecked(a - b);
                 }
                 return new IntValue(result);
@@ -185,8 +185,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    int a = left.ToInt322();
-                    int b = right.ToInt322();
+                    int a = left.ToInt32();
+                    int b = right.ToInt32();
                     offset = checkOverflow ? checked(a - b) : unchecked(a - b);
                 }
                 // The operand whose type code matches the result type is taken as the pointer, and
@@ -275,8 +275,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    int a = left.ToInt322();
-                    int b = right.ToInt322();
+                    int a = left.ToInt32();
+                    int b = right.ToInt32();
                     result = checkOverflow ? checked(a * b) : unchecked(a * b);
                 }
                 return new IntValue(result);
@@ -336,8 +336,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    int a = left.ToInt322();
-                    int b = right.ToInt322();
+                    int a = left.ToInt32();
+                    int b = right.ToInt32();
                     result = a / b;
                 }
                 return new IntValue(result);
@@ -394,7 +394,7 @@ public partial class Arithmetic
                     // gives 0.
                     return new IntValue((int)(a % b));
                 }
-                return new IntValue(left.ToInt322() % right.ToInt322());
+                return new IntValue(left.ToInt32() % right.ToInt32());
             case TypeCode.Int64:
                 if (unsigned)
                 {
