@@ -24,7 +24,7 @@ public partial class Arithmetic
             }
             return new UIntPtr(num);
 		}
-		public override object ConvertTo(Type type, bool flag)
+		public override object ConvertTo(Type type, bool unsigned)
         {
             // IntPtr and UIntPtr are tested before the switch because Type.GetTypeCode reports
             // TypeCode.Object for them, which would otherwise reach the default branch.
@@ -44,10 +44,10 @@ public partial class Arithmetic
             {
                 case TypeCode.SByte:
                     {
-                        // With flag set, the value passes through uint first and both casts are
+                        // With unsigned set, the value passes through uint first and both casts are
                         // checked, so only 0 to 127 succeed. For example, -1.0 throws here, but
-                        // returns -1 when flag is false.
-                        return flag ? checked((sbyte)(uint)this.doubleValue) : checked((sbyte)this.doubleValue);
+                        // returns -1 when unsigned is false.
+                        return unsigned ? checked((sbyte)(uint)this.doubleValue) : checked((sbyte)this.doubleValue);
                     }
                 case TypeCode.Byte:
                     {
@@ -55,9 +55,9 @@ public partial class Arithmetic
                     }
                 case TypeCode.Int16:
                     {
-                        // The rule matches SByte: with flag set, only 0 to 32767 convert and
+                        // The rule matches SByte: with unsigned set, only 0 to 32767 convert and
                         // negative values throw.
-                        return flag ? checked((short)(uint)this.doubleValue) : checked((short)this.doubleValue);
+                        return unsigned ? checked((short)(uint)this.doubleValue) : checked((short)this.doubleValue);
                     }
                 case TypeCode.UInt16:
                     {
@@ -273,9 +273,9 @@ public partial class Arithmetic
         {
             return (!this.boolValue) ? 0 : 1;
         }
-		public BooleanValue(bool flag)
+		public BooleanValue(bool value)
         {
-            this.boolValue = flag;
+            this.boolValue = value;
         }
 		private bool boolValue;
     }
@@ -693,9 +693,9 @@ public partial class Arithmetic
         {
             return Pointer.Unbox(this.stored);
         }
-		public override object ConvertTo(Type type, bool flag)
+		public override object ConvertTo(Type type, bool unsigned)
         {
-            return this.wrapped.ConvertTo(type, flag);
+            return this.wrapped.ConvertTo(type, unsigned);
         }
 		private object stored;
 		private Type storedType;
@@ -769,14 +769,14 @@ public partial class Arithmetic
 	/// <summary>
 	/// Every operand derived from this reports itself as a reference.
 	/// </summary>
-	private abstract class NonNullBase : ConvertibleValue
+	private abstract class ReferenceBase : ConvertibleValue
 	{
 		public override bool IsReference()
         {
             return true;
         }
     }
-	private sealed partial class HandleRef : NonNullBase
+	private sealed partial class HandleRef : ReferenceBase
 	{
 		/// <summary>
 		/// The type follows whatever the inner operand holds.

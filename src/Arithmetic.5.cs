@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 
 public partial class Arithmetic
 {
-    private sealed partial class HandleRef : NonNullBase
+    private sealed partial class HandleRef : ReferenceBase
     {
         /// <summary>
         /// Truth means a wrapped value is present, whatever that value is.
@@ -18,7 +18,7 @@ public partial class Arithmetic
         }
     }
 
-    private sealed partial class BinaryItem : NonNullBase
+    private sealed partial class BinaryItem : ReferenceBase
     {
         public override Type GetClrType()
         {
@@ -60,7 +60,7 @@ public partial class Arithmetic
         private Operand second;
     }
 
-    private sealed class FieldAccessor : NonNullBase
+    private sealed class FieldAccessor : ReferenceBase
     {
         /// <summary>
         /// owner, when it is a reference, names the struct that instance copies, and takes the
@@ -109,7 +109,7 @@ public partial class Arithmetic
         private Operand? owner;
     }
 
-    private sealed partial class ArrayElement : NonNullBase
+    private sealed partial class ArrayElement : ReferenceBase
     {
         /// <summary>
         /// This is the element type of the array's runtime type, which may be narrower than the
@@ -338,9 +338,9 @@ public partial class Arithmetic
             return ((IntPtr)pointer).ToPointer();
         }
 
-        public override object? ConvertTo(Type type, bool throwError)
+        public override object? ConvertTo(Type type, bool unsigned)
         {
-            return inner.ConvertTo(type, throwError);
+            return inner.ConvertTo(type, unsigned);
         }
 
         private nint pointer;
@@ -463,9 +463,9 @@ public partial class Arithmetic
             return ((UIntPtr)pointer).ToPointer();
         }
 
-        public override object? ConvertTo(Type type, bool throwError)
+        public override object? ConvertTo(Type type, bool unsigned)
         {
-            return inner.ConvertTo(type, throwError);
+            return inner.ConvertTo(type, unsigned);
         }
 
         private nuint pointer;
@@ -639,16 +639,16 @@ public partial class Arithmetic
             return new UIntPtr(value);
         }
 
-        public override object? ConvertTo(Type type, bool throwError)
+        public override object? ConvertTo(Type type, bool unsigned)
         {
-            return inner.ConvertTo(type, throwError);
+            return inner.ConvertTo(type, unsigned);
         }
 
         private Enum enumValue;
         private Operand inner;
     }
 
-    private sealed partial class PointerAccessor : NonNullBase
+    private sealed partial class PointerAccessor : ReferenceBase
     {
         public override System.Type GetClrType()
         {
