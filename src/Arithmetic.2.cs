@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Threading;
 
 public partial class Arithmetic
 {
@@ -152,110 +151,66 @@ public partial class Arithmetic
 
 	private string GetCachedString(int token)
 	{
-		string result;
 		// Strings, types, methods and fields share one cache keyed by metadata token. The token's
 		// table byte keeps the kinds apart, so each cast below sees the kind it stored.
-		Dictionary<int, object> cache = constantCache;
 		// The lock is held across the module lookup, so each token is resolved and added only once
 		// even when threads race.
-		Monitor.Enter(cache);
-		try
+		lock (constantCache)
 		{
 			object cached;
 			if (constantCache.TryGetValue(token, out cached))
 			{
-				result = (string)cached;
+				return (string)cached;
 			}
-			else
-			{
-				string text = module.ResolveString(token);
-				constantCache.Add(token, text);
-				result = text;
-			}
+			string text = module.ResolveString(token);
+			constantCache.Add(token, text);
+			return text;
 		}
-		finally
-		{
-			Monitor.Exit(cache);
-		}
-		return result;
 	}
 
 	private Type GetCachedType(int token)
 	{
-		Type result;
-		Dictionary<int, object> cache = constantCache;
-		Monitor.Enter(cache);
-		try
+		lock (constantCache)
 		{
 			object cached;
 			if (constantCache.TryGetValue(token, out cached))
 			{
-				result = (Type)cached;
+				return (Type)cached;
 			}
-			else
-			{
-				Type type = module.ResolveType(token);
-				constantCache.Add(token, type);
-				result = type;
-			}
+			Type type = module.ResolveType(token);
+			constantCache.Add(token, type);
+			return type;
 		}
-		finally
-		{
-			Monitor.Exit(cache);
-		}
-		return result;
 	}
 
 	private MethodBase GetCachedMethod(int token)
 	{
-		MethodBase result;
-		Dictionary<int, object> cache = constantCache;
-		Monitor.Enter(cache);
-		try
+		lock (constantCache)
 		{
 			object cached;
 			if (constantCache.TryGetValue(token, out cached))
 			{
-				result = (MethodBase)cached;
+				return (MethodBase)cached;
 			}
-			else
-			{
-				MethodBase method = module.ResolveMethod(token);
-				constantCache.Add(token, method);
-				result = method;
-			}
+			MethodBase method = module.ResolveMethod(token);
+			constantCache.Add(token, method);
+			return method;
 		}
-		finally
-		{
-			Monitor.Exit(cache);
-		}
-		return result;
 	}
 
 	private FieldInfo GetCachedField(int token)
 	{
-		FieldInfo result;
-		Dictionary<int, object> cache = constantCache;
-		Monitor.Enter(cache);
-		try
+		lock (constantCache)
 		{
 			object cached;
 			if (constantCache.TryGetValue(token, out cached))
 			{
-				result = (FieldInfo)cached;
+				return (FieldInfo)cached;
 			}
-			else
-			{
-				FieldInfo field = module.ResolveField(token);
-				constantCache.Add(token, field);
-				result = field;
-			}
+			FieldInfo field = module.ResolveField(token);
+			constantCache.Add(token, field);
+			return field;
 		}
-		finally
-		{
-			Monitor.Exit(cache);
-		}
-		return result;
 	}
 
 	private object[] PopArguments(ParameterInfo[] parameters, Dictionary<int, Operand> byRefArguments)
@@ -323,7 +278,7 @@ public partial class Arithmetic
 			// Without a value, GetValueOrDefault(d) gives d, and GetValueOrDefault() default(T).
 			if (instance == null)
 			{
-				instance = arguments.Length == 1 ? arguments[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(method.DeclaringType));
+				instance = arguments.Length == 1 ? arguments[0] : Activator.CreateInstance(Nullable.GetUnderlyingType(declaringType));
 			}
 			result = instance;
 		}
