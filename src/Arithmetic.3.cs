@@ -61,12 +61,12 @@ public partial class Arithmetic
         /// </summary>
         private long longValue;
 
-        public override System.Type GetClrType()
+        public override Type GetClrType()
         {
             return typeof (long);
         }
 
-        public override System.TypeCode GetTypeCode()
+        public override TypeCode GetTypeCode()
         {
             return TypeCode.Int64;
         }
@@ -74,22 +74,22 @@ public partial class Arithmetic
         public override Operand ToUnsigned()
         {
             // Reinterprets the bits, so -1 becomes 18446744073709551615.
-            return (Operand) new UInt64Value((ulong) this.longValue);
+            return new UInt64Value((ulong) this.longValue);
         }
 
         public override Operand Clone()
         {
-            return (Operand) new Int64Value(this.longValue);
+            return new Int64Value(this.longValue);
         }
 
         public override object GetObjectValue()
         {
-            return (object) this.longValue;
+            return this.longValue;
         }
 
         public override void SetObjectValue(object value)
         {
-            this.longValue = System.Convert.ToInt64(value);
+            this.longValue = Convert.ToInt64(value);
         }
 
         public override bool ToBoolean()
@@ -154,31 +154,31 @@ public partial class Arithmetic
             return (double) this.longValue;
         }
 
-        public override System.IntPtr ToIntPtr()
+        public override IntPtr ToIntPtr()
         {
             long value;
             // On a 32-bit process only the low 32 bits are kept, sign-extended, so the IntPtr
             // constructor does not throw. 0x100000001 becomes 1.
-            if (System.IntPtr.Size != 4)
+            if (IntPtr.Size != 4)
                 value = this.longValue;
             else
                 value = (long) (int) this.longValue;
 
-            return new System.IntPtr(value);
+            return new IntPtr(value);
         }
 
-        public override System.UIntPtr ToUIntPtr()
+        public override UIntPtr ToUIntPtr()
         {
             long value;
             // On a 32-bit process only the low 32 bits are kept, zero-extended. -1 becomes
             // 4294967295, which UIntPtr(ulong) accepts there.
-            if (System.UIntPtr.Size == 4)
+            if (UIntPtr.Size == 4)
                 value = (long) (uint) this.longValue;
             else
                 value = this.longValue;
 
             // On 64-bit the bits are reinterpreted, so -1 becomes 18446744073709551615.
-            return new System.UIntPtr((ulong) value);
+            return new UIntPtr((ulong) value);
         }
 
         public override object ConvertTo(Type type, bool unsigned)
@@ -226,35 +226,35 @@ public partial class Arithmetic
         /// </summary>
         private float floatValue;
 
-        public override System.Type GetClrType()
+        public override Type GetClrType()
         {
             return typeof (float);
         }
 
-        public override System.TypeCode GetTypeCode()
+        public override TypeCode GetTypeCode()
         {
             return TypeCode.Single;
         }
 
         public override Operand Clone()
         {
-            return (Operand) new FloatValue(this.floatValue);
+            return new FloatValue(this.floatValue);
         }
 
         public override object GetObjectValue()
         {
-            return (object) this.floatValue;
+            return this.floatValue;
         }
 
         public override void SetObjectValue(object value)
         {
-            this.floatValue = System.Convert.ToSingle(value);
+            this.floatValue = Convert.ToSingle(value);
         }
 
         public override bool ToBoolean()
         {
             // Nonzero is true, and NaN is also true because it never equals zero.
-            return System.Convert.ToBoolean(this.floatValue);
+            return Convert.ToBoolean(this.floatValue);
         }
 
         public override sbyte ToSByte()
@@ -315,29 +315,29 @@ public partial class Arithmetic
             return (double) this.floatValue;
         }
 
-        public override System.IntPtr ToIntPtr()
+        public override IntPtr ToIntPtr()
         {
             long value;
-            if (System.IntPtr.Size == 4)
+            if (IntPtr.Size == 4)
                 value = (long) (int) this.floatValue;
             else
                 value = (long) this.floatValue;
 
-            return new System.IntPtr(value);
+            return new IntPtr(value);
         }
 
-        public override System.UIntPtr ToUIntPtr()
+        public override UIntPtr ToUIntPtr()
         {
             ulong value;
-            if (System.IntPtr.Size == 4)
+            if (IntPtr.Size == 4)
                 value = (ulong) (uint) this.floatValue;
             else
                 value = (ulong) this.floatValue;
 
-            return new System.UIntPtr(value);
+            return new UIntPtr(value);
         }
 
-        public override object ConvertTo(System.Type type, bool unsigned)
+        public override object ConvertTo(Type type, bool unsigned)
         {
             if (type == typeof (IntPtr))
                 return new IntPtr(checked ((long) this.floatValue));
@@ -385,29 +385,29 @@ public partial class Arithmetic
             this.doubleValue = value;
         }
 
-        public override System.Type GetClrType()
+        public override Type GetClrType()
         {
             return typeof (double);
         }
 
-        public override System.TypeCode GetTypeCode()
+        public override TypeCode GetTypeCode()
         {
             return TypeCode.Double;
         }
 
         public override Operand Clone()
         {
-            return (Operand) new DoubleValue(this.doubleValue);
+            return new DoubleValue(this.doubleValue);
         }
 
         public override object GetObjectValue()
         {
-            return (object) this.doubleValue;
+            return this.doubleValue;
         }
 
         public override void SetObjectValue(object value)
         {
-            this.doubleValue = System.Convert.ToDouble(value);
+            this.doubleValue = Convert.ToDouble(value);
         }
 
         public override bool ToBoolean()
@@ -471,17 +471,17 @@ public partial class Arithmetic
             return this.doubleValue;
         }
 
-        public override System.IntPtr ToIntPtr()
+        public override IntPtr ToIntPtr()
         {
             long value;
             // On a 32-bit process the value goes through int, so the long handed to IntPtr fits
             // that platform.
-            if (System.IntPtr.Size != 4)
+            if (IntPtr.Size != 4)
                 value = (long) this.doubleValue;
             else
                 value = (long) (int) this.doubleValue;
 
-            return new System.IntPtr(value);
+            return new IntPtr(value);
         }
     }
 }

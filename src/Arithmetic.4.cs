@@ -13,16 +13,16 @@ public partial class Arithmetic
 		/// </summary>
 		public override UIntPtr ToUIntPtr()
         {
-            ulong num;
+            ulong value;
             if (IntPtr.Size == 4)
             {
-                num = (ulong)((uint)this.doubleValue);
+                value = (uint)this.doubleValue;
             }
             else
             {
-                num = (ulong)this.doubleValue;
+                value = (ulong)this.doubleValue;
             }
-            return new UIntPtr(num);
+            return new UIntPtr(value);
 		}
 		public override object ConvertTo(Type type, bool unsigned)
         {
@@ -629,7 +629,7 @@ public partial class Arithmetic
 		public unsafe override void SetObjectValue(object value)
         {
             this.stored = value;
-            this.wrapped = PointerValue.WrapPointer(value);
+            this.wrapped = WrapPointer(value);
         }
 		/// <summary>
 		/// Tests whether a boxed pointer is held, not whether its address is zero.
@@ -723,13 +723,9 @@ public partial class Arithmetic
 		/// </summary>
 		public override void SetObjectValue(object value)
         {
-            if (value != null)
+            if (value != null && !(value is ValueType))
             {
-                ValueType valueType = value as ValueType;
-                if (valueType == null)
-                {
-                    throw new ArgumentException();
-                }
+                throw new ArgumentException();
             }
             this.boxedValue = value;
         }

@@ -214,9 +214,7 @@ public partial class Arithmetic
         /// </summary>
         public override nint ToIntPtr()
         {
-            RuntimeMethodHandle runtimeMethodHandle = method.MethodHandle;
-
-            return runtimeMethodHandle.GetFunctionPointer();
+            return method.MethodHandle.GetFunctionPointer();
         }
 
         private MethodBase method;
@@ -335,7 +333,7 @@ public partial class Arithmetic
 
         public override unsafe void* ToPointer()
         {
-            return ((IntPtr)pointer).ToPointer();
+            return pointer.ToPointer();
         }
 
         public override object? ConvertTo(Type type, bool unsigned)
@@ -389,8 +387,7 @@ public partial class Arithmetic
                 return new IntValue(unchecked((int)value.ToUInt32()));
             }
 
-            ulong num = value.ToUInt64();
-            return new Int64Value(unchecked((long)num));
+            return new Int64Value(unchecked((long)value.ToUInt64()));
         }
 
         public override bool ToBoolean()
@@ -460,7 +457,7 @@ public partial class Arithmetic
 
         public override unsafe void* ToPointer()
         {
-            return ((UIntPtr)pointer).ToPointer();
+            return pointer.ToPointer();
         }
 
         public override object? ConvertTo(Type type, bool unsigned)
@@ -521,37 +518,23 @@ public partial class Arithmetic
         /// </summary>
         private static Operand WrapEnum(Enum value)
         {
-            TypeCode typeCode = value.GetTypeCode();
-            switch (typeCode)
+            switch (value.GetTypeCode())
             {
                 case TypeCode.Byte:
                 case TypeCode.UInt16:
                 case TypeCode.UInt32:
-                    {
-                        uint num = Convert.ToUInt32(value);
-                        return new IntValue((int)num);
-                    }
+                    return new IntValue((int)Convert.ToUInt32(value));
 
                 case TypeCode.SByte:
                 case TypeCode.Int16:
                 case TypeCode.Int32:
-                    {
-                        int num2 = Convert.ToInt32(value);
-                        return new IntValue(num2);
-                    }
+                    return new IntValue(Convert.ToInt32(value));
 
                 case TypeCode.UInt64:
-                    {
-                        Enum value2 = value;
-                        ulong num3 = Convert.ToUInt64(value2);
-                        return new Int64Value((long)num3);
-                    }
+                    return new Int64Value((long)Convert.ToUInt64(value));
 
                 case TypeCode.Int64:
-                    {
-                        Enum value3 = value;
-                        return new Int64Value(Convert.ToInt64(value3));
-                    }
+                    return new Int64Value(Convert.ToInt64(value));
 
                 // Enums whose type code falls in no case above are rejected.
                 default:
@@ -632,8 +615,7 @@ public partial class Arithmetic
             }
             else
             {
-                uint num = ToUInt32();
-                value = num;
+                value = ToUInt32();
             }
 
             return new UIntPtr(value);
@@ -650,7 +632,7 @@ public partial class Arithmetic
 
     private sealed partial class PointerAccessor : ReferenceBase
     {
-        public override System.Type GetClrType()
+        public override Type GetClrType()
         {
             return typeof(Pointer);
         }
