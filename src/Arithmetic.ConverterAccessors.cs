@@ -174,11 +174,11 @@ public partial class Arithmetic {
         public override short ToInt16() {
             return converted.ToInt16();
         }
-        public override int ToInt322() {
-            return converted.ToInt322();
+        public override int ToInt32() {
+            return converted.ToInt32();
         }
-        public override long ToInt642() {
-            return converted.ToInt642();
+        public override long ToInt64() {
+            return converted.ToInt64();
         }
         public override byte ToByte() {
             return converted.ToByte();
@@ -253,11 +253,11 @@ public partial class Arithmetic {
         public override short ToInt16() {
             return converted.ToInt16();
         }
-        public override int ToInt322() {
-            return converted.ToInt322();
+        public override int ToInt32() {
+            return converted.ToInt32();
         }
-        public override long ToInt642() {
-            return converted.ToInt642();
+        public override long ToInt64() {
+            return converted.ToInt64();
         }
         public override byte ToByte() {
             return converted.ToByte();
@@ -357,14 +357,14 @@ public partial class Arithmetic {
         public override ushort ToUInt16() {
             return converted.ToUInt16();
         }
-        public override int ToInt322() {
-            return converted.ToInt322();
+        public override int ToInt32() {
+            return converted.ToInt32();
         }
         public override uint ToUInt32() {
             return converted.ToUInt32();
         }
-        public override long ToInt642() {
-            return converted.ToInt642();
+        public override long ToInt64() {
+            return converted.ToInt64();
         }
         public override ulong ToUInt64() {
             return converted.ToUInt64();
@@ -379,8 +379,8 @@ public partial class Arithmetic {
             // Uses the 32-bit or 64-bit conversion to match the process's pointer size, since both
             // come from the same converted operand.
             if (System.IntPtr.Size == 4)
-                return new System.IntPtr(ToInt322());
-            return new System.IntPtr(ToInt642());
+                return new System.IntPtr(ToInt32());
+            return new System.IntPtr(ToInt64());
 
         }
         public override nuint ToUIntPtr() {

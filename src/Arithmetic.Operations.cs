@@ -27,8 +27,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        int leftValue = left.ToInt322();
-                        int rightValue = right.ToInt322();
+                        int leftValue = left.ToInt32();
+                        int rightValue = right.ToInt32();
                         result = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                     }
                     return new Int32Value(result);
@@ -44,8 +44,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        int leftValue = left.ToInt322();
-                        int rightValue = right.ToInt322();
+                        int leftValue = left.ToInt32();
+                        int rightValue = right.ToInt32();
                         result = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                     }
                     // The operand whose type code matches the resolved one is taken as the
@@ -69,8 +69,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         result = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                     }
                     return new Int64Value(result);
@@ -86,8 +86,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         result = checkOverflow ? checked(leftValue - rightValue) : leftValue - rightValue;
                     }
                     PointerValue pointer = (PointerValue)(left.GetTypeCode() != typeCode ? right : left);
@@ -140,8 +140,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        int leftValue = left.ToInt322();
-                        int rightValue = right.ToInt322();
+                        int leftValue = left.ToInt32();
+                        int rightValue = right.ToInt32();
                         result = checkOverflow ? checked(leftValue * rightValue) : leftValue * rightValue;
                     }
                     return new Int32Value(result);
@@ -157,8 +157,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         result = checkOverflow ? checked(leftValue * rightValue) : leftValue * rightValue;
                     }
                     return new Int64Value(result);
@@ -202,8 +202,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        int leftValue = left.ToInt322();
-                        int rightValue = right.ToInt322();
+                        int leftValue = left.ToInt32();
+                        int rightValue = right.ToInt32();
                         // int.MinValue / -1 throws OverflowException, because +2147483648 does not
                         // fit in an int.
                         result = leftValue / rightValue;
@@ -221,8 +221,8 @@ public partial class Arithmetic
                     }
                     else
                     {
-                        long leftValue = left.ToInt642();
-                        long rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64();
+                        long rightValue = right.ToInt64();
                         result = leftValue / rightValue;
                     }
                     return new Int64Value(result);
@@ -262,8 +262,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    int leftValue = left.ToInt322();
-                    int rightValue = right.ToInt322();
+                    int leftValue = left.ToInt32();
+                    int rightValue = right.ToInt32();
                     // The sign of the result follows the dividend, so -7 % 3 is -1. A divisor of
                     // zero throws DivideByZeroException, and int.MinValue % -1 throws
                     // OverflowException.
@@ -278,8 +278,8 @@ public partial class Arithmetic
                 }
                 else
                 {
-                    long leftValue = left.ToInt642();
-                    long rightValue = right.ToInt642();
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
                     return new Int64Value(leftValue % rightValue);
                 }
             case TypeCode.Single:

@@ -8,15 +8,15 @@ public partial class BytecodeInterpreter {
         /// The cast keeps only the low 32 bits, so 0x1_0000_0005 reads as 5, and 0xFFFF_FFFF reads
         /// as -1.
         /// </summary>
-        public override int ToInt322() {
+        public override int ToInt32() {
             return (int)ulongValue;
         }
         /// <summary>
-        /// The same 64 bits are handed on as a signed Int64Value through ToInt642, so values above
+        /// The same 64 bits are handed on as a signed Int64Value through ToInt64, so values above
         /// long.MaxValue come out negative.
         /// </summary>
         public override AccessorBase ToNonNumeric() {
-            return new Int64Value(ToInt642());
+            return new Int64Value(ToInt64());
         }
         public override ulong ToUInt64() {
             return ulongValue;
@@ -82,8 +82,8 @@ public partial class BytecodeInterpreter {
         public override StackItem Clone() {
             return new CompareValue(boxed, valueType);
         }
-        public override long ToInt642() {
-            return inner.ToInt642();
+        public override long ToInt64() {
+            return inner.ToInt64();
         }
         public override object GetValue() {
             return boxed;
@@ -121,8 +121,8 @@ public partial class BytecodeInterpreter {
                     difference = (int)unsignedDifference;
                 }
                 else {
-                    int leftValue = left.ToInt322();
-                    int rightValue = right.ToInt322();
+                    int leftValue = left.ToInt32();
+                    int rightValue = right.ToInt32();
                     if (!checkOverflow) {
                         difference = leftValue - rightValue;
                     }
@@ -148,8 +148,8 @@ public partial class BytecodeInterpreter {
                     difference = (long)unsignedDifference;
                 }
                 else {
-                    long leftValue = left.ToInt642();
-                    long rightValue = right.ToInt642();
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
                     if (!checkOverflow) {
                         difference = leftValue - rightValue;
                     }
@@ -194,8 +194,8 @@ public partial class BytecodeInterpreter {
                     sum = (int)unsignedSum;
                 }
                 else {
-                    int leftValue = left.ToInt322();
-                    int rightValue = right.ToInt322();
+                    int leftValue = left.ToInt32();
+                    int rightValue = right.ToInt32();
                     if (!checkOverflow) {
                         sum = leftValue + rightValue;
                     }
@@ -220,8 +220,8 @@ public partial class BytecodeInterpreter {
                     sum = (long)unsignedSum;
                 }
                 else {
-                    long leftValue = left.ToInt642();
-                    long rightValue = right.ToInt642();
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
                     if (!checkOverflow) {
                         sum = leftValue + rightValue;
                     }
@@ -267,11 +267,11 @@ public partial class BytecodeInterpreter {
         public override ulong ToUInt64() {
             return inner.ToUInt64();
         }
-        public override unsafe void* ToPointer2() {
+        public override unsafe void* ToPointer() {
             return Pointer.Unbox(boxed);
         }
-        public override int ToInt322() {
-            return inner.ToInt322();
+        public override int ToInt32() {
+            return inner.ToInt32();
         }
         /// <summary>
         /// Truth depends on holding a boxed pointer at all, not on the address being non-zero.
@@ -304,8 +304,8 @@ public partial class BytecodeInterpreter {
                     }
                 }
                 else {
-                    int leftValue = left.ToInt322();
-                    int rightValue = right.ToInt322();
+                    int leftValue = left.ToInt32();
+                    int rightValue = right.ToInt32();
                     if (leftValue == rightValue) {
                         result = 64;
                     }
@@ -332,8 +332,8 @@ public partial class BytecodeInterpreter {
                     }
                 }
                 else {
-                    long leftValue = left.ToInt642();
-                    long rightValue = right.ToInt642();
+                    long leftValue = left.ToInt64();
+                    long rightValue = right.ToInt64();
                     if (leftValue == rightValue) {
                         result = 64;
                     }

@@ -129,7 +129,7 @@ public partial class BytecodeInterpreter {
 			return TypeCode.Double;
 		}
 
-		public override int ToInt322() {
+		public override int ToInt32() {
 			return (int)doubleValue;
 		}
 
@@ -179,7 +179,7 @@ public partial class BytecodeInterpreter {
 			return doubleValue;
 		}
 
-		public override long ToInt642() {
+		public override long ToInt64() {
 			return (long)doubleValue;
 		}
 
@@ -243,7 +243,7 @@ public partial class BytecodeInterpreter {
 			return (byte)shortValue;
 		}
 
-		public override int ToInt322() {
+		public override int ToInt32() {
 			return shortValue;
 		}
 
@@ -268,7 +268,7 @@ public partial class BytecodeInterpreter {
 		}
 
 		public override AccessorBase ToNonNumeric() {
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override object GetValue() {
@@ -304,7 +304,7 @@ public partial class BytecodeInterpreter {
 			return ushortValue;
 		}
 
-		public override int ToInt322() {
+		public override int ToInt32() {
 			return ushortValue;
 		}
 
@@ -321,7 +321,7 @@ public partial class BytecodeInterpreter {
 		}
 
 		public override AccessorBase ToNonNumeric() {
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override uint ToUInt32() {
@@ -353,7 +353,7 @@ public partial class BytecodeInterpreter {
 		}
 
 		public override AccessorBase ToNonNumeric() {
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override void SetValue(object value) {
@@ -363,7 +363,7 @@ public partial class BytecodeInterpreter {
 		/// <summary>
 		/// true maps to 1 and false maps to 0.
 		/// </summary>
-		public override int ToInt322() {
+		public override int ToInt32() {
 			if (!boolValue) {
 				return 0;
 			}
@@ -391,7 +391,7 @@ public partial class BytecodeInterpreter {
 		}
 
 		public override AccessorBase ToNonNumeric() {
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override object GetValue() {
@@ -402,7 +402,7 @@ public partial class BytecodeInterpreter {
 			return (short)charValue;
 		}
 
-		public override int ToInt322() {
+		public override int ToInt32() {
 			return charValue;
 		}
 
@@ -426,7 +426,7 @@ public partial class BytecodeInterpreter {
 			return byteValue;
 		}
 
-		public override int ToInt322() {
+		public override int ToInt32() {
 			return byteValue;
 		}
 
@@ -439,7 +439,7 @@ public partial class BytecodeInterpreter {
 		}
 
 		public override AccessorBase ToNonNumeric() {
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override byte ToByte() {
@@ -497,7 +497,7 @@ public partial class BytecodeInterpreter {
 		}
 
 		public override AccessorBase ToNonNumeric() {
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		public override ushort ToUInt16() {
@@ -512,7 +512,7 @@ public partial class BytecodeInterpreter {
 			return sbyteValue;
 		}
 
-		public override int ToInt322() {
+		public override int ToInt32() {
 			return sbyteValue;
 		}
 
@@ -545,14 +545,14 @@ public partial class BytecodeInterpreter {
 		}
 
 		public override AccessorBase ToNonNumeric() {
-			return new Int32Value(ToInt322());
+			return new Int32Value(ToInt32());
 		}
 
 		/// <summary>
 		/// Values above int.MaxValue wrap negative, for example 4294967295 becomes -1. ToNonNumeric
 		/// inherits this.
 		/// </summary>
-		public override int ToInt322() {
+		public override int ToInt32() {
 			return (int)uintValue;
 		}
 
@@ -603,7 +603,7 @@ public partial class BytecodeInterpreter {
 		/// <summary>
 		/// Values above long.MaxValue wrap negative.
 		/// </summary>
-		public override long ToInt642() {
+		public override long ToInt64() {
 			return (long)ulongValue;
 		}
 	}

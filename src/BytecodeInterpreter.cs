@@ -39,18 +39,18 @@ public partial class BytecodeInterpreter
                         // These layouts hold the parameter count, then the return type, then that
                         // many parameter types, in that order.
                         uint count = reader.ReadUInt();
-                        resolvedType = reader.yh(module);
+                        resolvedType = reader.ReadType(module);
                         parameterTypes = new Type[count];
                         for (int i = 0; i < count; i++)
                         {
-                            parameterTypes[i] = reader.yh(module);
+                            parameterTypes[i] = reader.ReadType(module);
                         }
                         return;
                     }
                 // This layout carries a single type with no count. parameterTypes is not assigned
                 // in this branch.
                 case 6u:
-                    resolvedType = reader.yh(module);
+                    resolvedType = reader.ReadType(module);
                     return;
                 case 7u:
                 // These layouts carry a count and that many types but no return type. resolvedType
@@ -61,7 +61,7 @@ public partial class BytecodeInterpreter
                         parameterTypes = new Type[count];
                         for (int i = 0; i < count; i++)
                         {
-                            parameterTypes[i] = reader.yh(module);
+                            parameterTypes[i] = reader.ReadType(module);
                         }
                         return;
                     }
@@ -132,7 +132,7 @@ public partial class BytecodeInterpreter
             throw new InvalidOperationException();
         }
 
-        public virtual unsafe void* ToPointer2()
+        public virtual unsafe void* ToPointer()
         {
             throw new InvalidOperationException();
         }
@@ -176,7 +176,7 @@ public partial class BytecodeInterpreter
             return Convert.ToInt16(GetValue());
         }
 
-        public virtual long ToInt642()
+        public virtual long ToInt64()
         {
             return Convert.ToInt64(GetValue());
         }
@@ -197,7 +197,7 @@ public partial class BytecodeInterpreter
             return Convert.ToDouble(GetValue());
         }
 
-        public virtual int ToInt322()
+        public virtual int ToInt32()
         {
             return Convert.ToInt32(GetValue());
         }
@@ -291,8 +291,8 @@ public partial class BytecodeInterpreter
             }
             else
             {
-                int valueInt = value.ToInt322();
-                int otherInt = other.ToInt322();
+                int valueInt = value.ToInt32();
+                int otherInt = other.ToInt32();
                 if (valueInt == otherInt)
                 {
                     result = 64;
@@ -319,16 +319,16 @@ public partial class BytecodeInterpreter
 
         public static StackItem ShiftLeft(StackItem value, StackItem other)
         {
-            int number = value.ToInt322();
-            int shift = other.ToInt322();
+            int number = value.ToInt32();
+            int shift = other.ToInt32();
             // The shift count is masked to 0–31, so a count of 33 shifts by 1.
             return new Int32Value(number << (shift & 31));
         }
 
         public static StackItem And(StackItem value, StackItem other)
         {
-            int number = value.ToInt322();
-            int otherNumber = other.ToInt322();
+            int number = value.ToInt32();
+            int otherNumber = other.ToInt32();
             return new Int32Value(number & otherNumber);
         }
 
@@ -348,7 +348,7 @@ public partial class BytecodeInterpreter
 
         public static StackItem Negate(StackItem value)
         {
-            int number = value.ToInt322();
+            int number = value.ToInt32();
             return new Int32Value(-number);
         }
 
@@ -369,8 +369,8 @@ public partial class BytecodeInterpreter
                 uint otherUInt = other.ToUInt32();
                 return new Int32Value((int)(valueUInt % otherUInt));
             }
-            int valueInt = value.ToInt322();
-            int otherInt = other.ToInt322();
+            int valueInt = value.ToInt32();
+            int otherInt = other.ToInt32();
             return new Int32Value(valueInt % otherInt);
         }
 
@@ -393,8 +393,8 @@ public partial class BytecodeInterpreter
             }
             else
             {
-                int valueInt = value.ToInt322();
-                int otherInt = other.ToInt322();
+                int valueInt = value.ToInt32();
+                int otherInt = other.ToInt32();
                 result = valueInt / otherInt;
             }
             return new Int32Value(result);
@@ -407,12 +407,12 @@ public partial class BytecodeInterpreter
 
         public static StackItem Or(StackItem value, StackItem other)
         {
-            int number = value.ToInt322();
-            int otherNumber = other.ToInt322();
+            int number = value.ToInt32();
+            int otherNumber = other.ToInt32();
             return new Int32Value(number | otherNumber);
         }
 
-        public override int ToInt322()
+        public override int ToInt32()
         {
             return intValue;
         }
@@ -449,8 +449,8 @@ public partial class BytecodeInterpreter
             }
             else
             {
-                int valueInt = value.ToInt322();
-                int otherInt = other.ToInt322();
+                int valueInt = value.ToInt32();
+                int otherInt = other.ToInt32();
                 if (!checkOverflow)
                 {
                     result = valueInt * otherInt;
@@ -475,13 +475,13 @@ public partial class BytecodeInterpreter
             if (isUnsigned)
             {
                 uint number = value.ToUInt32();
-                int shift = other.ToInt322();
+                int shift = other.ToInt32();
                 // The unsigned shift fills with zeros, so -8 shifted right by 1 gives 0x7FFFFFFC.
                 // The signed shift keeps the sign, so the same input gives -4.
                 return new Int32Value((int)(number >> (shift & 31)));
             }
-            int signedNumber = value.ToInt322();
-            int signedShift = other.ToInt322();
+            int signedNumber = value.ToInt32();
+            int signedShift = other.ToInt32();
             return new Int32Value(signedNumber >> (signedShift & 31));
         }
 
@@ -524,8 +524,8 @@ public partial class BytecodeInterpreter
             }
             else
             {
-                int valueInt = value.ToInt322();
-                int otherInt = other.ToInt322();
+                int valueInt = value.ToInt32();
+                int otherInt = other.ToInt32();
                 if (!checkOverflow)
                 {
                     result = valueInt - otherInt;
@@ -545,10 +545,10 @@ public partial class BytecodeInterpreter
 
         public static StackItem Not(StackItem value)
         {
-            return new Int32Value(~value.ToInt322());
+            return new Int32Value(~value.ToInt32());
         }
 
-        public override long ToInt642()
+        public override long ToInt64()
         {
             return intValue;
         }
@@ -582,8 +582,8 @@ public partial class BytecodeInterpreter
             }
             else
             {
-                int valueInt = value.ToInt322();
-                int otherInt = other.ToInt322();
+                int valueInt = value.ToInt32();
+                int otherInt = other.ToInt32();
                 if (!checkOverflow)
                 {
                     result = valueInt + otherInt;
@@ -598,8 +598,8 @@ public partial class BytecodeInterpreter
 
         public static StackItem Xor(StackItem value, StackItem other)
         {
-            int number = value.ToInt322();
-            int otherNumber = other.ToInt322();
+            int number = value.ToInt32();
+            int otherNumber = other.ToInt32();
             return new Int32Value(number ^ otherNumber);
         }
 
