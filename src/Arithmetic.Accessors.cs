@@ -392,7 +392,7 @@ public partial class Arithmetic
 
         public override bool ToBoolean()
         {
-            return pointer != (UIntPtr)0;
+            return pointer != UIntPtr.Zero;
         }
 
         public override sbyte ToSByte()
